@@ -1,0 +1,7 @@
+public enum ArenaGameMode
+{
+    FreeForAll,
+    AssaultDefense,
+    QuickMatch,
+    Practice
+}

@@ -1,0 +1,7 @@
+public enum ArenaMatchState
+{
+    WaitingForPlayers,
+    Warmup,
+    InProgress,
+    Finished
+}

@@ -1,0 +1,6 @@
+public enum ArenaTeam
+{
+    None,
+    Attackers,
+    Defenders
+}

@@ -1,0 +1,7 @@
+public enum ObjectiveControlPhase
+{
+    Idle,
+    TerminalActive,
+    HelicopterInbound,
+    HelicopterActive
+}
