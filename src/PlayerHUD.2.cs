@@ -27,6 +27,52 @@ public partial class PlayerHUD : NetworkBehaviour
     }
 
     [TargetRpc]
+    private void TargetShowHitMarker(NetworkConnection target, bool headshot)
+    {
+        if (!isLocalPlayer)
+        {
+            return;
+        }
+
+        hitMarker.SetActive(true);
+        hitMarkerDuration = 0.2f;
+        hitMarkerTimer = hitMarkerDuration;
+        hitMarkerImage.color = headshot ? new Color(1f, 0.82f, 0.3f, 1f) : Color.white;
+        crosshairFeedbackPulse = Mathf.Max(crosshairFeedbackPulse, 0.5f);
+        if (headshot)
+        {
+            ShowHitFeedback("ХЕДШОТ", true, false);
+        }
+        PlayHitConfirmSound(headshot, false, 0.6f);
+    }
+
+    // The attacker's HUD shows a hit marker for a hit that did not kill, or the protected marker
+    // when spawn protection blocked it; a kill shows the kill marker instead (GiveKillTo).
+    [Server]
+    private void ServerShowHitMarkerTo(uint attackerId, bool headshot, bool blocked)
+    {
+        if (attackerId == 0 || attackerId == netId)
+        {
+            return;
+        }
+
+        foreach (PlayerHUD unit in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        {
+            if (unit.netId == attackerId && unit.connectionToClient != null)
+            {
+                if (blocked)
+                {
+                    unit.TargetShowProtectedHitMarker(unit.connectionToClient);
+                }
+                else
+                {
+                    unit.TargetShowHitMarker(unit.connectionToClient, headshot);
+                }
+            }
+        }
+    }
+
+    [TargetRpc]
     private void TargetStartSpawnProtection(NetworkConnection target, float seconds)
     {
         // Negative durations clamp to zero, so protection ends at the current time instead of

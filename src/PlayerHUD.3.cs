@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Collections.Generic;
 using Mirror;
 using TMPro;
 using UnityEngine;
@@ -21,6 +22,9 @@ public partial class PlayerHUD : NetworkBehaviour
         public string text;
         public float expiresAt;
     }
+
+    private List<WorldMarkerEntry> worldMarkers;
+    private List<KillFeedEntry> killFeedEntries;
 
     // ---- Server: respawn after delay ----
     [Server]

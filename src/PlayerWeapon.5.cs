@@ -7,12 +7,12 @@ public partial class PlayerWeapon : NetworkBehaviour
 {
     public enum WeaponSlot
     {
-        AssaultRifle,
+        Ak47,
         AsVal,
-        Sniper,
-        Smg,
-        Pistol,
-        Barrett,
+        Sv98,
+        Aek918,
+        Pl15,
+        BarrettM82A1,
         Rpg,
         GrapplingGun
     }
@@ -410,4 +410,188 @@ public partial class PlayerWeapon : NetworkBehaviour
         remoteHelicopterActive = true;
     }
 
+    bool IsHelicopterControlActive()
+    {
+        return helicopterController != null && helicopterController.enabled;
+    }
+
+    public void FireHelicopter(Vector3 origin, Vector3 forward)
+    {
+        if (Time.time < localNextHelicopterFireAt) return;
+        localNextHelicopterFireAt = Time.time + Mathf.Max(0.04f, helicopterFireInterval);
+        CmdHelicopterFire(origin, forward);
+    }
+
+    public void SyncHelicopterPose(Vector3 position, Quaternion rotation) => CmdSyncHelicopterPose(position, rotation);
+
+    void UpdateHelicopterKillstreakInput()
+    {
+        if (!IsHelicopterControlActive() && Input.GetKeyDown(helicopterCallKey))
+        {
+            CmdRequestHelicopterControl();
+        }
+    }
+
+    // raiseWeapon plays the weapon switch feedback as the player's view returns to the gun; a
+    // death passes false.
+    public void StopHelicopterControlLocal(bool raiseWeapon)
+    {
+        if (!IsHelicopterControlActive()) return;
+        helicopterController.End();
+        localHelicopterControlEndsAt = Mathf.Min(localHelicopterControlEndsAt, Time.time);
+        CmdEndHelicopterControl();
+        if (raiseWeapon) PlayWeaponSwitchFeedback();
+    }
+
+    void EnsureHelicopterController()
+    {
+        if (helicopterController != null) return;
+        helicopterController = gameObject.AddComponent<PlayerHelicopterController>();
+        helicopterController.enabled = false;
+    }
+
+    // The start is callStartAltitude over the player, moved inside the floor bounds by the map
+    // padding, facing the player's heading.
+    void GetServerHelicopterStartPose(out Vector3 position, out Quaternion rotation)
+    {
+        position = transform.position;
+        if (SceneFloorUtility.TryGetFloorBounds(out Bounds bounds))
+        {
+            position = SceneFloorUtility.ClampToFloorXZ(position, bounds, helicopterMapPadding);
+        }
+        position.y += helicopterCallStartAltitude;
+        rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
+    }
+
+    // Damage falls from helicopterDirectDamage at the impact to helicopterSplashMinDamage at the
+    // splash radius, measured to the nearest point of each player's collider; the shooter is spared.
+    void ServerApplyHelicopterSplash(PlayerHUD shooterHud, Vector3 point, Vector3 normal)
+    {
+        float radius = Mathf.Max(0.5f, helicopterSplashRadius);
+        foreach (PlayerHUD unit in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        {
+            if (unit == shooterHud || unit.isDead) continue;
+            Collider body = unit.GetComponent<Collider>();
+            float distance = Vector3.Distance(body != null ? body.bounds.ClosestPoint(point) : unit.transform.position, point);
+            if (distance > radius) continue;
+            int damage = Mathf.RoundToInt(Mathf.Lerp(helicopterDirectDamage, helicopterSplashMinDamage, distance / radius));
+            unit.TakeDamage(damage, shooterHud.netId, point, false, "ВЕРТОЛЕТ");
+        }
+    }
+
+    // The nearest non-trigger hit in range that is not one of this player's own colliders.
+    bool TryGetValidHit(Vector3 origin, Vector3 direction, float range, out RaycastHit hit)
+    {
+        hit = default;
+        bool found = false;
+        foreach (RaycastHit candidate in Physics.RaycastAll(origin, direction, range, ~0, QueryTriggerInteraction.Ignore))
+        {
+            if (candidate.collider.transform.IsChildOf(transform) || found && candidate.distance >= hit.distance) continue;
+            hit = candidate;
+            found = true;
+        }
+        return found;
+    }
+
+    void SpawnHelicopterTracer(Vector3 from, Vector3 to)
+    {
+        LineRenderer line = new GameObject("Helicopter_Tracer").AddComponent<LineRenderer>();
+        line.useWorldSpace = true;
+        line.positionCount = 2;
+        line.SetPosition(0, from);
+        line.SetPosition(1, to);
+        line.startWidth = 0.09f;
+        line.endWidth = 0.035f;
+        line.material = tracerMaterial != null ? tracerMaterial : GetMuzzleFlashMaterial();
+        line.startColor = new Color(1f, 0.82f, 0.45f, 0.85f);
+        line.endColor = new Color(1f, 0.6f, 0.25f, 0.4f);
+        Destroy(line.gameObject, Mathf.Max(0.06f, tracerDuration * 1.6f));
+    }
+
+    void SpawnHelicopterExplosion(Vector3 position, Vector3 normal)
+    {
+        GameObject root = new GameObject("Helicopter_Explosion");
+        root.transform.SetPositionAndRotation(position, Quaternion.LookRotation(normal.sqrMagnitude > 0.0001f ? normal.normalized : Vector3.up));
+
+        ParticleSystem blast = root.AddComponent<ParticleSystem>();
+        ParticleSystem.MainModule main = blast.main;
+        main.loop = false;
+        main.duration = 0.3f;
+        main.startLifetime = new ParticleSystem.MinMaxCurve(0.25f, 0.6f);
+        main.startSpeed = new ParticleSystem.MinMaxCurve(3f, 9f);
+        main.startSize = new ParticleSystem.MinMaxCurve(0.45f, 1.3f);
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.82f, 0.4f, 1f), new Color(0.35f, 0.3f, 0.27f, 0.7f));
+        main.maxParticles = 40;
+        ParticleSystem.EmissionModule emission = blast.emission;
+        emission.rateOverTime = 0f;
+        emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)28) });
+        ParticleSystem.ShapeModule shape = blast.shape;
+        shape.shapeType = ParticleSystemShapeType.Cone;
+        shape.angle = 60f;
+        shape.radius = 0.4f;
+        blast.GetComponent<ParticleSystemRenderer>().material = GetMuzzleFlashMaterial();
+        blast.Play();
+
+        Light flash = root.AddComponent<Light>();
+        flash.type = LightType.Point;
+        flash.color = new Color(1f, 0.7f, 0.35f);
+        flash.range = helicopterSplashRadius * 1.6f;
+        flash.intensity = 4f;
+        Destroy(flash, 0.09f);
+
+        AudioSource boom = root.AddComponent<AudioSource>();
+        boom.spatialBlend = 1f;
+        boom.minDistance = 6f;
+        boom.maxDistance = 160f;
+        if (runtimeExplosionImpactClip == null) runtimeExplosionImpactClip = CreateHelicopterNoiseClip("ProceduralHelicopterImpact", 0.7f, 7f, 0xB10B5EEDu);
+        boom.PlayOneShot(runtimeExplosionImpactClip, 0.9f);
+        Destroy(root, 1.6f);
+    }
+
+    internal AudioClip GetHelicopterRotorClip()
+    {
+        if (helicopterRotorLoopClip != null) return helicopterRotorLoopClip;
+        if (runtimeHelicopterRotorClip == null) runtimeHelicopterRotorClip = CreateHelicopterNoiseClip("ProceduralHelicopterRotor", 1f, 0f, 0x0DD5EEDu);
+        return runtimeHelicopterRotorClip;
+    }
+
+    // Decay 0 gives a looping rotor chop of 18 blade passes a second; otherwise a blast that
+    // dies away at that rate. Both are noise over a 48 Hz rumble.
+    AudioClip CreateHelicopterNoiseClip(string name, float length, float decay, uint noiseState)
+    {
+        float[] samples = new float[Mathf.CeilToInt(WeaponAudioSampleRate * length)];
+        for (int i = 0; i < samples.Length; i++)
+        {
+            float time = i / (float)WeaponAudioSampleRate;
+            float envelope = decay > 0f ? Mathf.Exp(-time * decay) : Mathf.Pow(Mathf.Abs(Mathf.Sin(time * Mathf.PI * 18f)), 6f);
+            samples[i] = Mathf.Clamp((NextNoise(ref noiseState) * 0.6f + Mathf.Sin(time * Mathf.PI * 96f) * 0.45f) * envelope, -1f, 1f);
+        }
+        AudioClip clip = AudioClip.Create(name, samples.Length, 1, WeaponAudioSampleRate, false);
+        clip.SetData(samples, 0);
+        return clip;
+    }
+
+    void EnsureRemoteHelicopterVisual()
+    {
+        if (remoteHelicopterVisual != null) return;
+        remoteHelicopterVisual = PlayerHelicopterController.CreateBody(controllableHelicopterPrefab, "Remote_Helicopter", GetHelicopterRotorClip(), out remoteHelicopterMainRotor, out remoteHelicopterTailRotor);
+        remoteHelicopterVisual.transform.SetPositionAndRotation(remoteHelicopterTargetPosition, remoteHelicopterTargetRotation);
+        remoteHelicopterRotorAudio = remoteHelicopterVisual.GetComponent<AudioSource>();
+    }
+
+    void DestroyRemoteHelicopterVisual()
+    {
+        if (remoteHelicopterVisual != null) Destroy(remoteHelicopterVisual);
+        remoteHelicopterVisual = null;
+    }
+
+    // Others see the helicopter ease toward the last synced pose with its rotors turning.
+    void UpdateRemoteHelicopterVisual(float dt)
+    {
+        if (!remoteHelicopterActive || remoteHelicopterVisual == null) return;
+        Transform visual = remoteHelicopterVisual.transform;
+        float t = 1f - Mathf.Exp(-10f * dt);
+        visual.SetPositionAndRotation(Vector3.Lerp(visual.position, remoteHelicopterTargetPosition, t), Quaternion.Slerp(visual.rotation, remoteHelicopterTargetRotation, t));
+        PlayerHelicopterController.SpinRotors(remoteHelicopterMainRotor, remoteHelicopterTailRotor, helicopterRotorSpeed * dt);
+    }
 }

@@ -1,3 +1,4 @@
+using System.Collections;
 using Mirror;
 using UnityEngine;
 
@@ -10,33 +11,12 @@ public partial class PlayerWeapon : NetworkBehaviour
     [SyncVar(hook = nameof(OnSelectedWeaponChanged))] public WeaponSlot selectedWeapon = WeaponSlot.Ak47;
     public KeyCode grapplingGunKey = KeyCode.Alpha4;
 
-    [Header("Weapon Settings")]
-    public float fireRate = 10f;
-
     [Header("Magazine")]
-    public int magazineSize = 30;
-    public int reserveAmmo = 90;
-    public float reloadTime = 2.8f;
-    public int pistolMagazineSize = 15;
-    public int pistolReserveAmmo = 75;
     public bool infiniteReserveAmmo = false;
     public bool bottomlessMagazine = false;
 
-    [Header("Accuracy")]
-    public float baseSpread = 0.035f;
-    public float movingSpread = 2.45f;
-    public float sprintSpread = 3.1f;
-    public float crouchSpread = 0.55f;
-    public float adsSpread = 0.18f;
-    public float maxSpread = 1.7f;
-
-    [Header("Recoil")]
-    public float recoilPitch = 0.52f;
-    public float recoilYaw = 0.18f;
-
     [Header("Viewmodel")]
     public Transform viewmodelRoot;
-    public bool useProceduralViewmodels = true;
     public bool useReadyFpsArms = true;
     public bool useMagazineReloadAnimation = false;
     public GameObject fpsArmsPrefab;
@@ -62,13 +42,6 @@ public partial class PlayerWeapon : NetworkBehaviour
     public Material acogBodyMaterial;
     public Material acogFrontLensMaterial;
     public Material acogRearLensMaterial;
-    public Vector3 fpsArmsLocalPosition = new Vector3(-0.012f, 0.002f, 0.34f);
-    public Vector3 fpsArmsLocalEuler = new Vector3(9.5f, -7.8f, 3.2f);
-    public Vector3 fpsArmsLocalScale = Vector3.one;
-    public Vector3 hipPosition = new Vector3(0.42f, -0.26f, 0.84f);
-    public Vector3 hipEuler = new Vector3(3.2f, -13f, -1.6f);
-    public bool fitMuzzlePointToBarrel = false;
-    public Vector3 muzzleVisualOffset = new Vector3(0f, 0.012f, 0.03f);
 
     [Header("Audio")]
     public AudioSource audioSource;
@@ -94,16 +67,11 @@ public partial class PlayerWeapon : NetworkBehaviour
     public bool showBulletTracers = true;
 
     [Header("Controllable Helicopter")]
-    public KeyCode helicopterCallKey = KeyCode.T;
-    public float helicopterFlightSeconds = 15f;
-    public float helicopterCooldownSeconds = 20f;
     public GameObject controllableHelicopterPrefab;
     public AudioClip helicopterRotorLoopClip;
 
     private int rifleAmmoInMag;
     private int pistolAmmoInMag;
-    private readonly int[] ammoInMagByWeapon = new int[CombatWeaponCount];
-    private readonly int[] reserveAmmoByWeapon = new int[CombatWeaponCount];
     private int reserveAmmoCurrent;
     private int pistolReserveAmmoCurrent;
     private float currentSpread;
@@ -767,7 +735,7 @@ public partial class PlayerWeapon : NetworkBehaviour
         if (fitMuzzlePointToBarrel && root != ak47ViewmodelRoot && TryFindMuzzleLocalFromRenderers(root, out Vector3 detectedMuzzleLocal))
         {
             // The visual offset is applied on both paths. With the default offset, a fixed point
-            // at z 0.925 ends up at z 0.955 and raised by 0.012.
+            // at z 0.925 ends up at z 0.943.
             actualLocalPosition = detectedMuzzleLocal + muzzleVisualOffset;
         }
         else
@@ -823,5 +791,867 @@ public partial class PlayerWeapon : NetworkBehaviour
         DisableReadyArmsGameplayComponents(armsInstance);
         ConfigureReadyArmsRenderers(armsInstance);
         CacheReadyArmsBones();
+    }
+
+    void OnSelectedWeaponChanged(WeaponSlot oldValue, WeaponSlot newValue)
+    {
+        if (!isLocalPlayer)
+        {
+            return;
+        }
+
+        // A reload started for the old weapon never finishes on the new one.
+        CancelReload();
+        SetActiveViewmodelForSlot(false);
+    }
+
+    int GetCurrentAmmoInMag()
+    {
+        return IsCombatWeapon(selectedWeapon) ? ammoInMagByWeapon[GetWeaponIndex(selectedWeapon)] : 0;
+    }
+
+    int GetCurrentMagazineSize()
+    {
+        return IsCombatWeapon(selectedWeapon) ? GetCurrentProfile().magazineSize : 0;
+    }
+
+    int GetCurrentReserveAmmo()
+    {
+        if (!IsCombatWeapon(selectedWeapon))
+        {
+            return 0;
+        }
+        return infiniteReserveAmmo ? GetCurrentReserveSize() : reserveAmmoByWeapon[GetWeaponIndex(selectedWeapon)];
+    }
+
+    int GetCurrentReserveSize()
+    {
+        return IsCombatWeapon(selectedWeapon) ? GetCurrentProfile().reserveAmmo : 0;
+    }
+
+    float GetCurrentReloadTime()
+    {
+        return GetCurrentProfile().reloadTime;
+    }
+
+    float GetCurrentRecoilPitch()
+    {
+        return GetCurrentProfile().recoilPitch;
+    }
+
+    float GetCurrentRecoilYaw()
+    {
+        return GetCurrentProfile().recoilYaw;
+    }
+
+    /// <summary>
+    /// Crosshair gap in HUD pixels: the current spread cone plus the short pulse of the last shot.
+    /// </summary>
+    public float GetCrosshairGap()
+    {
+        return currentSpread * 16f + crosshairShotPulse * 4f;
+    }
+
+    /// <summary>
+    /// The resting cone in degrees: the profile's base spread times the movement multipliers
+    /// (sprint, slide and air share the sprint one; crouch and aim stack on top).
+    /// </summary>
+    float GetTargetSpread(WeaponProfile profile)
+    {
+        float multiplier = 1f;
+        if (controller != null)
+        {
+            if (controller.IsSprinting() || controller.IsSliding() || controller.IsAirborne())
+            {
+                multiplier *= profile.sprintSpread;
+            }
+            else if (controller.IsMoving())
+            {
+                multiplier *= profile.movingSpread;
+            }
+            if (controller.IsCrouching())
+            {
+                multiplier *= profile.crouchSpread;
+            }
+            if (controller.IsAiming())
+            {
+                multiplier *= profile.adsSpread;
+            }
+        }
+        return profile.baseSpread * multiplier;
+    }
+
+    void UpdateSpreadRecovery()
+    {
+        WeaponProfile profile = GetCurrentProfile();
+        float returnT = 1f - Mathf.Exp(-Mathf.Max(0.01f, profile.spreadRecovery) * Time.deltaTime);
+        currentSpread = Mathf.Lerp(currentSpread, GetTargetSpread(profile), returnT);
+    }
+
+    void UpdateCombatFeel(float dt)
+    {
+        crosshairShotPulse = Mathf.Lerp(crosshairShotPulse, 0f, 1f - Mathf.Exp(-Mathf.Max(0.01f, shotCrosshairPulseRecovery) * dt));
+        UpdateMovementWeaponFeedback(dt);
+    }
+
+    /// <summary>
+    /// Each weapon's reserve refills one round at a time once it has not been fired or reloaded
+    /// for reserveAmmoRegenDelay seconds; the RPG has its own, slower interval.
+    /// </summary>
+    void UpdateReserveAmmoRegeneration(float dt)
+    {
+        if (!regenerativeReserveAmmo)
+        {
+            return;
+        }
+
+        for (int i = 0; i < CombatWeaponCount; i++)
+        {
+            if (reserveAmmoByWeapon[i] >= GetProfile((WeaponSlot)i).reserveAmmo || Time.time < reserveRegenBlockedUntilByWeapon[i])
+            {
+                reserveRegenProgressByWeapon[i] = 0f;
+                continue;
+            }
+
+            float interval = (WeaponSlot)i == WeaponSlot.Rpg ? rpgReserveAmmoRegenInterval : rifleReserveAmmoRegenInterval;
+            reserveRegenProgressByWeapon[i] += dt;
+            if (reserveRegenProgressByWeapon[i] >= Mathf.Max(0.01f, interval))
+            {
+                reserveRegenProgressByWeapon[i] = 0f;
+                reserveAmmoByWeapon[i]++;
+            }
+        }
+    }
+
+    void HandleInput()
+    {
+        HandleWeaponSwitchInput();
+        if (!IsCombatWeapon(selectedWeapon))
+        {
+            return;
+        }
+
+        WeaponProfile profile = GetCurrentProfile();
+        int index = GetWeaponIndex(selectedWeapon);
+        if (Input.GetKeyDown(reloadKey) || autoReload && ammoInMagByWeapon[index] <= 0)
+        {
+            StartReload();
+        }
+
+        // Automatic weapons fire while the button is held, the others once per press.
+        bool trigger = profile.automatic ? Input.GetMouseButton(0) : Input.GetMouseButtonDown(0);
+        if (!trigger || isReloading || Time.time < nextShotTime)
+        {
+            return;
+        }
+        if (controller != null && controller.IsSprinting())
+        {
+            PlaySprintBlockedFeedback();
+            return;
+        }
+        if (ammoInMagByWeapon[index] <= 0)
+        {
+            PlayDryFireLocal();
+            return;
+        }
+
+        FireShot(profile, index);
+    }
+
+    void FireShot(WeaponProfile profile, int index)
+    {
+        nextShotTime = Time.time + 1f / Mathf.Max(0.01f, profile.fireRate);
+        if (!bottomlessMagazine)
+        {
+            ammoInMagByWeapon[index]--;
+        }
+        reserveRegenBlockedUntilByWeapon[index] = Time.time + reserveAmmoRegenDelay;
+
+        // The shot uses the cone as it stands, then the cone grows for the next one.
+        float spread = Mathf.Max(currentSpread, GetTargetSpread(profile));
+        currentSpread = Mathf.Min(profile.maxSpread, spread + profile.spreadIncrease);
+        crosshairShotPulse = Mathf.Max(crosshairShotPulse, shotCrosshairPulse);
+        Vector3 direction = Quaternion.AngleAxis(Random.Range(-spread, spread), shootOrigin.up)
+            * Quaternion.AngleAxis(Random.Range(-spread, spread), shootOrigin.right)
+            * shootOrigin.forward;
+
+        ApplyLocalRecoil();
+        ApplyViewKick();
+        PlayShotSoundLocal();
+        SpawnMuzzleLocal();
+        CmdFire(shootOrigin.position, direction);
+    }
+
+    /// <summary>
+    /// The server traces the shot of the selected weapon, damages the player it hits (head or body,
+    /// less beyond the profile's falloff start), explodes RPG rockets, and has every client draw it.
+    /// </summary>
+    [Command]
+    private void CmdFire(Vector3 origin, Vector3 direction)
+    {
+        PlayerHUD hud = GetComponent<PlayerHUD>();
+        if (hud == null || hud.isDead || !IsCombatWeapon(selectedWeapon))
+        {
+            return;
+        }
+
+        WeaponProfile profile = GetCurrentProfile();
+        Vector3 dir = direction.sqrMagnitude > 0.0001f ? direction.normalized : transform.forward;
+        Vector3 hitPoint = origin + dir * profile.maxRange;
+        Vector3 hitNormal = -dir;
+        bool hit = TryGetValidHit(origin, dir, profile.maxRange, out RaycastHit rawHit);
+        if (hit)
+        {
+            hitPoint = rawHit.point;
+            hitNormal = rawHit.normal;
+            PlayerHUD victim = rawHit.collider.GetComponentInParent<PlayerHUD>();
+            if (victim != null)
+            {
+                bool headshot = IsHeadHit(rawHit, victim);
+                victim.TakeDamage(GetShotDamage(profile, rawHit.distance, headshot), netId, origin, headshot, profile.displayName);
+            }
+        }
+        if (selectedWeapon == WeaponSlot.Rpg)
+        {
+            ServerApplyRpgSplash(hud, hitPoint, profile.displayName);
+        }
+        RpcShotEffect(origin, hitPoint, hitNormal, hit);
+    }
+
+    /// <summary>
+    /// Past falloffStart the damage drops by falloffPerMeter of itself per meter, down to 40%.
+    /// </summary>
+    static int GetShotDamage(WeaponProfile profile, float distance, bool headshot)
+    {
+        float falloff = Mathf.Max(0f, distance - profile.falloffStart) * profile.falloffPerMeter;
+        return Mathf.RoundToInt((headshot ? profile.headDamage : profile.bodyDamage) * Mathf.Clamp(1f - falloff, 0.4f, 1f));
+    }
+
+    /// <summary>
+    /// A hit at or above 78% of the victim's controller height, measured from its feet, is a head hit.
+    /// </summary>
+    static bool IsHeadHit(RaycastHit hit, PlayerHUD victim)
+    {
+        CharacterController body = victim.GetComponent<CharacterController>();
+        float height = body != null ? body.height : 1.8f;
+        return hit.point.y - victim.transform.position.y >= height * 0.78f;
+    }
+
+    /// <summary>
+    /// Every living player within the radius takes damage fading linearly from max at the impact to
+    /// min at the edge; the shooter takes rpgSelfDamageMultiplier of it.
+    /// </summary>
+    void ServerApplyRpgSplash(PlayerHUD shooterHud, Vector3 point, string weaponName)
+    {
+        foreach (PlayerHUD hud in FindObjectsByType<PlayerHUD>(FindObjectsSortMode.None))
+        {
+            Collider body = hud.GetComponent<Collider>();
+            float distance = Vector3.Distance(point, body != null ? body.bounds.ClosestPoint(point) : hud.transform.position);
+            if (hud.isDead || distance > rpgSplashRadius)
+            {
+                continue;
+            }
+
+            float damage = Mathf.Lerp(rpgSplashMaxDamage, rpgSplashMinDamage, distance / Mathf.Max(0.01f, rpgSplashRadius));
+            if (hud == shooterHud)
+            {
+                damage *= rpgSelfDamageMultiplier;
+            }
+            hud.TakeDamage(Mathf.RoundToInt(damage), netId, point, false, weaponName);
+        }
+    }
+
+    public void ServerPlayBotShotEffect(Vector3 origin, Vector3 endPoint, Vector3 hitNormal, bool spawnImpact)
+    {
+        RpcShotEffect(origin, endPoint, hitNormal, spawnImpact);
+    }
+
+    /// <summary>
+    /// The shooter already heard and saw its own muzzle; everyone else gets them here. The tracer
+    /// of the local shooter starts at its visible muzzle.
+    /// </summary>
+    [ClientRpc]
+    private void RpcShotEffect(Vector3 from, Vector3 to, Vector3 normal, bool spawnImpact)
+    {
+        Vector3 muzzle;
+        if (isLocalPlayer && TryGetVisualMuzzlePose(out muzzle, out _))
+        {
+            from = muzzle;
+        }
+        else if (!isLocalPlayer)
+        {
+            PlayShotSoundLocal();
+            SpawnMuzzleFireAndSmokeEffect(from, to - from);
+        }
+
+        SpawnTracer(from, to);
+        if (spawnImpact)
+        {
+            SpawnImpactEffect(to, normal, true);
+        }
+    }
+
+    void StartReload()
+    {
+        int index = GetWeaponIndex(selectedWeapon);
+        if (isReloading || ammoInMagByWeapon[index] >= GetCurrentMagazineSize() || GetCurrentReserveAmmo() <= 0)
+        {
+            return;
+        }
+        reloadRoutine = StartCoroutine(ReloadRoutine(index));
+    }
+
+    IEnumerator ReloadRoutine(int index)
+    {
+        isReloading = true;
+        reloadStartedAt = Time.time;
+        EnsureAudioSource(isLocalPlayer);
+        audioSource.PlayOneShot(reloadClip != null ? reloadClip : GetProceduralReloadClip(), 0.8f);
+        yield return new WaitForSeconds(GetCurrentReloadTime());
+
+        int loaded = GetProfile((WeaponSlot)index).magazineSize - ammoInMagByWeapon[index];
+        if (!infiniteReserveAmmo)
+        {
+            loaded = Mathf.Min(loaded, reserveAmmoByWeapon[index]);
+            reserveAmmoByWeapon[index] -= loaded;
+        }
+        ammoInMagByWeapon[index] += loaded;
+        reserveRegenBlockedUntilByWeapon[index] = Time.time + reserveAmmoRegenDelay;
+        isReloading = false;
+        reloadRoutine = null;
+    }
+
+    void CancelReload()
+    {
+        if (reloadRoutine != null)
+        {
+            StopCoroutine(reloadRoutine);
+        }
+        reloadRoutine = null;
+        isReloading = false;
+    }
+
+    void HandleWeaponSwitchInput()
+    {
+        WeaponSlot slot;
+        if (!TryGetPressedSlot(out slot))
+        {
+            return;
+        }
+
+        slot = NormalizeSlotForCurrentLoadout(slot);
+        if (slot == selectedWeapon)
+        {
+            return;
+        }
+        if (!IsSlotUnlocked(slot))
+        {
+            PlayDryFireLocal();
+            return;
+        }
+        CmdSetSelectedWeapon(slot);
+        PlayWeaponSwitchFeedback();
+    }
+
+    /// <summary>
+    /// With the team loadout, keys 1-4 are team rifle, AS VAL, RPG and grapple (GetHotkeyForSlot);
+    /// otherwise every slot key selects its own slot.
+    /// </summary>
+    bool TryGetPressedSlot(out WeaponSlot slot)
+    {
+        KeyCode[] keys = restrictLoadoutByTeam
+            ? new[] { rifleKey, asValKey, sniperKey, rpgKey, grapplingGunKey, grapplingGunAltKey }
+            : new[] { rifleKey, asValKey, sniperKey, smgKey, pistolKey, barrettKey, rpgKey, grapplingGunAltKey };
+        WeaponSlot[] slots = restrictLoadoutByTeam
+            ? new[] { WeaponSlot.Ak47, WeaponSlot.AsVal, WeaponSlot.Rpg, WeaponSlot.Rpg, WeaponSlot.GrapplingGun, WeaponSlot.GrapplingGun }
+            : new[] { WeaponSlot.Ak47, WeaponSlot.AsVal, WeaponSlot.Sv98, WeaponSlot.Aek918, WeaponSlot.Pl15, WeaponSlot.BarrettM82A1, WeaponSlot.Rpg, WeaponSlot.GrapplingGun };
+        for (int i = 0; i < keys.Length; i++)
+        {
+            if (Input.GetKeyDown(keys[i]))
+            {
+                slot = slots[i];
+                return true;
+            }
+        }
+        slot = selectedWeapon;
+        return false;
+    }
+
+    /// <summary>
+    /// The team loadout keeps AS VAL, RPG and the grapple and turns every other slot into the team
+    /// rifle: the M4A1 (Sv98 slot) for defenders, the AK-47 for everyone else.
+    /// </summary>
+    WeaponSlot NormalizeSlotForCurrentLoadout(WeaponSlot slot)
+    {
+        if (!restrictLoadoutByTeam || slot == WeaponSlot.AsVal || slot == WeaponSlot.Rpg || slot == WeaponSlot.GrapplingGun)
+        {
+            return slot;
+        }
+        return playerHud != null && playerHud.team == ArenaTeam.Defenders ? WeaponSlot.Sv98 : WeaponSlot.Ak47;
+    }
+
+    static bool IsSlotUnlocked(WeaponSlot slot)
+    {
+        return slot != WeaponSlot.AsVal || LiveServiceClient.Instance != null && LiveServiceClient.Instance.IsWeaponUnlocked(slot);
+    }
+
+    void EnsureSelectedWeaponAllowed()
+    {
+        WeaponSlot allowed = NormalizeSlotForCurrentLoadout(selectedWeapon);
+        if (!IsSlotUnlocked(allowed))
+        {
+            allowed = NormalizeSlotForCurrentLoadout(WeaponSlot.Ak47);
+        }
+        if (allowed != selectedWeapon)
+        {
+            CmdSetSelectedWeapon(allowed);
+        }
+    }
+
+    /// <summary>
+    /// Shows only the procedural model of the selected slot (roots are in slot order) and caches its
+    /// muzzle, magazine and bolt with their base poses for the reload animation.
+    /// </summary>
+    void SetActiveViewmodelForSlot(bool force)
+    {
+        if (proceduralViewmodelContainer == null)
+        {
+            return;
+        }
+
+        Transform[] roots = { ak47ViewmodelRoot, asValViewmodelRoot, sniperViewmodelRoot, smgViewmodelRoot, pistolViewmodelRoot, barrettViewmodelRoot, rpgViewmodelRoot, grappleViewmodelRoot };
+        Transform target = roots[(int)selectedWeapon];
+        if (!force && target == viewmodelRoot)
+        {
+            return;
+        }
+
+        ResetReloadPartTransformsOnly();
+        foreach (Transform root in roots)
+        {
+            root.gameObject.SetActive(root == target);
+        }
+        viewmodelRoot = target;
+        activeMuzzlePoint = target.Find("Muzzle_Point");
+        activeMagazine = FindChildContaining(target, new[] { "magazine" });
+        activeBolt = FindChildContaining(target, new[] { "bolt", "slide" });
+        if (activeMagazine != null)
+        {
+            activeMagazineBasePosition = activeMagazine.localPosition;
+            activeMagazineBaseRotation = activeMagazine.localRotation;
+        }
+        if (activeBolt != null)
+        {
+            activeBoltBasePosition = activeBolt.localPosition;
+            activeBoltBaseRotation = activeBolt.localRotation;
+        }
+    }
+
+    Transform FindViewmodelCandidate()
+    {
+        GameObject candidate = GameObject.Find(preferredViewmodelName);
+        return candidate != null ? candidate.transform : null;
+    }
+
+    static Transform FindChildExact(Transform root, string name)
+    {
+        foreach (Transform child in root.GetComponentsInChildren<Transform>(true))
+        {
+            if (child != root && child.name == name)
+            {
+                return child;
+            }
+        }
+        return null;
+    }
+
+    static Transform FindChildContaining(Transform root, string[] needles)
+    {
+        foreach (Transform child in root.GetComponentsInChildren<Transform>(true))
+        {
+            string lower = child.name.ToLowerInvariant();
+            if (child != root && System.Array.Exists(needles, needle => lower.Contains(needle.ToLowerInvariant())))
+            {
+                return child;
+            }
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Every renderer of the player outside the camera pivot is the body the local player must not see.
+    /// </summary>
+    void HideLocalBodyRenderers()
+    {
+        Transform pivot = controller != null ? controller.cameraPivot : transform.Find("CameraPivot");
+        localBodyRenderers = System.Array.FindAll(GetComponentsInChildren<Renderer>(true), r => pivot == null || !r.transform.IsChildOf(pivot));
+        KeepLocalBodyHidden();
+    }
+
+    void KeepLocalBodyHidden()
+    {
+        if (localBodyRenderers == null)
+        {
+            return;
+        }
+        foreach (Renderer body in localBodyRenderers)
+        {
+            if (body != null && body.enabled)
+            {
+                body.enabled = false;
+            }
+        }
+    }
+
+    void BuildAsValViewmodel(Transform root)
+    {
+        Material black = CreateViewmodelMaterial("VM_AsVal_Black", new Color(0.03f, 0.032f, 0.034f, 1f), 0.2f, 0.5f);
+        Material wood = CreateViewmodelMaterial("VM_AsVal_Grip", new Color(0.12f, 0.1f, 0.08f, 1f), 0.02f, 0.4f);
+        CreateBox(root, "Receiver", new Vector3(0.03f, -0.01f, 0.1f), new Vector3(0.1f, 0.1f, 0.34f), black);
+        CreateCylinderZ(root, "Barrel_Suppressor", new Vector3(0.03f, 0.004f, 0.54f), 0.032f, 0.48f, black);
+        CreateBox(root, "Stock", new Vector3(0.03f, -0.03f, -0.22f), new Vector3(0.05f, 0.09f, 0.3f), black);
+        CreateBox(root, "Grip", new Vector3(0.025f, -0.15f, -0.01f), new Vector3(0.065f, 0.18f, 0.08f), new Vector3(-8f, 0f, 0f), wood);
+        CreateBox(root, "Magazine", new Vector3(0.03f, -0.15f, 0.12f), new Vector3(0.06f, 0.16f, 0.08f), new Vector3(8f, 0f, 0f), black);
+        CreateBox(root, "Bolt", new Vector3(0.085f, 0.01f, 0.12f), new Vector3(0.02f, 0.025f, 0.06f), black);
+    }
+
+    void BuildHkMp5Viewmodel(Transform root)
+    {
+        if (TryAttachViewmodelPrefab(root, hkMp5ViewmodelPrefab, "HK_MP5_Model", hkMp5PrefabLocalPosition, hkMp5PrefabLocalEuler, hkMp5PrefabLocalScale, true, null, null, true, 0.8f))
+        {
+            return;
+        }
+
+        Material black = CreateViewmodelMaterial("VM_MP5_Black", new Color(0.03f, 0.03f, 0.032f, 1f), 0.2f, 0.55f);
+        CreateBox(root, "Receiver", new Vector3(0.025f, -0.01f, 0.12f), new Vector3(0.1f, 0.1f, 0.36f), black);
+        CreateBox(root, "Handguard", new Vector3(0.025f, -0.015f, 0.36f), new Vector3(0.09f, 0.08f, 0.14f), black);
+        CreateCylinderZ(root, "Barrel", new Vector3(0.025f, 0f, 0.5f), 0.016f, 0.18f, black);
+        CreateBox(root, "Stock", new Vector3(0.025f, -0.02f, -0.17f), new Vector3(0.05f, 0.07f, 0.22f), black);
+        CreateBox(root, "Grip", new Vector3(0.02f, -0.14f, 0.01f), new Vector3(0.06f, 0.16f, 0.075f), new Vector3(-8f, 0f, 0f), black);
+        CreateBox(root, "Magazine", new Vector3(0.025f, -0.16f, 0.2f), new Vector3(0.05f, 0.2f, 0.07f), new Vector3(14f, 0f, 0f), black);
+        CreateBox(root, "Bolt", new Vector3(0.025f, 0.05f, 0.26f), new Vector3(0.03f, 0.02f, 0.08f), black);
+    }
+
+    void BuildFiveSevenViewmodel(Transform root)
+    {
+        if (TryAttachViewmodelPrefab(root, fiveSevenViewmodelPrefab, "FN_Five_Seven_Model", fiveSevenPrefabLocalPosition, fiveSevenPrefabLocalEuler, fiveSevenPrefabLocalScale, true, null, null, true, 0.42f))
+        {
+            return;
+        }
+
+        Material black = CreateViewmodelMaterial("VM_FiveSeven_Black", new Color(0.04f, 0.04f, 0.042f, 1f), 0.15f, 0.5f);
+        Material tan = CreateViewmodelMaterial("VM_FiveSeven_Frame", new Color(0.42f, 0.37f, 0.28f, 1f), 0.04f, 0.45f);
+        CreateBox(root, "Slide", new Vector3(0.03f, 0.015f, 0.2f), new Vector3(0.045f, 0.05f, 0.24f), black);
+        CreateCylinderZ(root, "Barrel", new Vector3(0.03f, 0.015f, 0.35f), 0.008f, 0.06f, black);
+        CreateBox(root, "Frame", new Vector3(0.03f, -0.02f, 0.2f), new Vector3(0.04f, 0.03f, 0.22f), tan);
+        CreateBox(root, "Grip", new Vector3(0.03f, -0.1f, 0.12f), new Vector3(0.04f, 0.14f, 0.06f), new Vector3(-12f, 0f, 0f), tan);
+        CreateBox(root, "Magazine", new Vector3(0.03f, -0.12f, 0.115f), new Vector3(0.03f, 0.12f, 0.045f), new Vector3(-12f, 0f, 0f), black);
+    }
+
+    void BuildBarrettViewmodel(Transform root)
+    {
+        if (TryAttachViewmodelPrefab(root, barrettViewmodelPrefab, "Barrett_M82A1_Model", barrettPrefabLocalPosition, barrettPrefabLocalEuler, barrettPrefabLocalScale, true, null, null, true, 1.4f))
+        {
+            return;
+        }
+
+        Material black = CreateViewmodelMaterial("VM_Barrett_Black", new Color(0.035f, 0.036f, 0.038f, 1f), 0.2f, 0.5f);
+        Material glass = CreateViewmodelMaterial("VM_Barrett_Glass", new Color(0.05f, 0.2f, 0.24f, 1f), 0f, 0.35f);
+        CreateBox(root, "Receiver", new Vector3(0.02f, -0.02f, 0.15f), new Vector3(0.11f, 0.13f, 0.6f), black);
+        CreateCylinderZ(root, "Barrel", new Vector3(0.02f, 0f, 0.8f), 0.022f, 0.7f, black);
+        CreateBox(root, "Muzzle_Brake", new Vector3(0.02f, 0f, 1.16f), new Vector3(0.08f, 0.05f, 0.09f), black);
+        CreateBox(root, "Stock", new Vector3(0.02f, -0.04f, -0.32f), new Vector3(0.07f, 0.14f, 0.34f), black);
+        CreateBox(root, "Grip", new Vector3(0.015f, -0.17f, -0.02f), new Vector3(0.065f, 0.18f, 0.08f), new Vector3(-10f, 0f, 0f), black);
+        CreateBox(root, "Magazine", new Vector3(0.02f, -0.16f, 0.12f), new Vector3(0.08f, 0.14f, 0.12f), black);
+        CreateCylinderZ(root, "Scope_Tube", new Vector3(0.02f, 0.11f, 0.16f), 0.03f, 0.36f, black);
+        CreateBox(root, "Scope_Lens", new Vector3(0.02f, 0.11f, 0.345f), new Vector3(0.06f, 0.06f, 0.01f), glass);
+        CreateBox(root, "Bolt", new Vector3(0.08f, 0.01f, 0.05f), new Vector3(0.03f, 0.03f, 0.08f), black);
+    }
+
+    void BuildRpgViewmodel(Transform root)
+    {
+        if (TryAttachViewmodelPrefab(root, rpgViewmodelPrefab, "RPG7_Model", rpgPrefabLocalPosition, rpgPrefabLocalEuler, rpgPrefabLocalScale, true, null, null, true, 1.2f))
+        {
+            return;
+        }
+
+        Material olive = CreateViewmodelMaterial("VM_RPG_Tube", new Color(0.2f, 0.22f, 0.15f, 1f), 0.1f, 0.4f);
+        Material wood = CreateViewmodelMaterial("VM_RPG_Wood", new Color(0.36f, 0.22f, 0.11f, 1f), 0f, 0.35f);
+        CreateCylinderZ(root, "Launch_Tube", new Vector3(0.025f, -0.005f, 0.2f), 0.04f, 1.1f, olive);
+        CreateCylinderZ(root, "Heat_Shield", new Vector3(0.025f, -0.005f, 0.15f), 0.05f, 0.3f, wood);
+        CreateCylinderZ(root, "Warhead", new Vector3(0.025f, -0.005f, 0.86f), 0.07f, 0.24f, olive);
+        CreateBox(root, "Grip", new Vector3(0.025f, -0.12f, 0.05f), new Vector3(0.05f, 0.16f, 0.06f), new Vector3(-10f, 0f, 0f), wood);
+        CreateBox(root, "Sight", new Vector3(0.06f, 0.06f, 0.2f), new Vector3(0.025f, 0.05f, 0.06f), olive);
+    }
+
+    void BuildGrappleViewmodel(Transform root)
+    {
+        if (TryAttachViewmodelPrefab(root, grappleViewmodelPrefab, "GrappleGun_Model", grapplePrefabLocalPosition, grapplePrefabLocalEuler, grapplePrefabLocalScale, false, null, null, true, 0.6f))
+        {
+            return;
+        }
+
+        Material steel = CreateViewmodelMaterial("VM_Grapple_Steel", new Color(0.3f, 0.32f, 0.34f, 1f), 0.6f, 0.6f);
+        Material orange = CreateViewmodelMaterial("VM_Grapple_Body", new Color(0.85f, 0.4f, 0.08f, 1f), 0.05f, 0.45f);
+        CreateBox(root, "Body", new Vector3(0.03f, -0.01f, 0.15f), new Vector3(0.09f, 0.1f, 0.26f), orange);
+        CreateCylinderZ(root, "Barrel", new Vector3(0.03f, 0f, 0.37f), 0.025f, 0.2f, steel);
+        CreateBox(root, "Hook_Claw", new Vector3(0.03f, 0f, 0.47f), new Vector3(0.09f, 0.02f, 0.03f), steel);
+        CreateBox(root, "Grip", new Vector3(0.03f, -0.13f, 0.06f), new Vector3(0.05f, 0.15f, 0.06f), new Vector3(-10f, 0f, 0f), orange);
+        CreateCylinderZ(root, "Cable_Spool", new Vector3(0.03f, -0.07f, 0.2f), 0.035f, 0.08f, steel);
+    }
+
+    /// <summary>
+    /// The fire button shoots the cable at the first surface within grappleRange (a sphere cast of
+    /// grappleAimAssistRadius forgives a near miss) and pressing it again lets go.
+    /// </summary>
+    void UpdateGrapple(float dt)
+    {
+        if (selectedWeapon != WeaponSlot.GrapplingGun)
+        {
+            StopGrapple();
+            return;
+        }
+        if (Input.GetMouseButtonDown(0))
+        {
+            if (isGrappling)
+            {
+                StopGrapple();
+                return;
+            }
+            if (Time.time >= nextGrappleTime)
+            {
+                TryStartGrapple();
+            }
+        }
+        if (!isGrappling)
+        {
+            return;
+        }
+
+        // The feet are pulled to a point grappleAnchorLift above the hook, so the pull ends over a
+        // ledge; close to the edge it turns into the mantle, up and over at the boost speeds.
+        Vector3 toAnchor = grapplePoint + Vector3.up * grappleAnchorLift - transform.position;
+        if (toAnchor.magnitude <= grappleStopDistance)
+        {
+            StopGrapple();
+            return;
+        }
+        Vector3 flat = new Vector3(toAnchor.x, 0f, toAnchor.z);
+        Vector3 velocity = flat.magnitude <= grappleMantleDistance && toAnchor.y > 0f
+            ? Vector3.up * grappleMantleUpBoost + flat.normalized * grappleMantleForwardBoost
+            : toAnchor.normalized * grapplePullSpeed;
+        GetComponent<CharacterController>().Move(Vector3.ClampMagnitude(velocity * dt, toAnchor.magnitude));
+        Vector3 muzzle;
+        grappleLine.SetPosition(0, TryGetVisualMuzzlePose(out muzzle, out _) ? muzzle : shootOrigin.position);
+        grappleLine.SetPosition(1, grapplePoint);
+    }
+
+    void TryStartGrapple()
+    {
+        RaycastHit hit;
+        bool found = TryGetValidHit(shootOrigin.position, shootOrigin.forward, grappleRange, out hit)
+            || Physics.SphereCast(shootOrigin.position, grappleAimAssistRadius, shootOrigin.forward, out hit, grappleRange, ~0, QueryTriggerInteraction.Ignore)
+            && !hit.collider.transform.IsChildOf(transform);
+        if (!found)
+        {
+            PlayDryFireLocal();
+            return;
+        }
+
+        grapplePoint = hit.point;
+        isGrappling = true;
+        nextGrappleTime = Time.time + grappleCooldown;
+        if (grappleLine == null)
+        {
+            grappleLine = new GameObject("Grapple_Cable").AddComponent<LineRenderer>();
+            grappleLine.transform.SetParent(transform, false);
+            grappleLine.useWorldSpace = true;
+            grappleLine.positionCount = 2;
+            grappleLine.startWidth = grappleCableWidth;
+            grappleLine.endWidth = grappleCableWidth;
+            grappleLine.material = CreateEffectMaterial("FX_Grapple_Cable", null, new Color(0.15f, 0.15f, 0.15f, 1f));
+        }
+        grappleLine.enabled = true;
+    }
+
+    void StopGrapple()
+    {
+        isGrappling = false;
+        if (grappleLine != null)
+        {
+            grappleLine.enabled = false;
+        }
+    }
+
+    Material CreateEffectMaterial(string name, Texture texture, Color color)
+    {
+        Shader shader = Shader.Find("Particles/Standard Unlit");
+        Material material = new Material(shader != null ? shader : Shader.Find("Sprites/Default"));
+        material.name = name;
+        material.color = color;
+        if (texture != null)
+        {
+            material.mainTexture = texture;
+        }
+        return material;
+    }
+
+    /// <summary>
+    /// A round soft texture: centre colour fading to the edge colour at the rim.
+    /// </summary>
+    static Texture2D CreateRadialTexture(string name, Color centre, Color edge)
+    {
+        const int size = 32;
+        Texture2D texture = new Texture2D(size, size);
+        texture.name = name;
+        Vector2 middle = new Vector2(size - 1, size - 1) * 0.5f;
+        for (int y = 0; y < size; y++)
+        {
+            for (int x = 0; x < size; x++)
+            {
+                texture.SetPixel(x, y, Color.Lerp(centre, edge, Vector2.Distance(new Vector2(x, y), middle) / (size * 0.5f)));
+            }
+        }
+        texture.Apply();
+        return texture;
+    }
+
+    Material GetMuzzleFlashMaterial()
+    {
+        if (runtimeMuzzleFlashMaterial == null)
+        {
+            runtimeMuzzleFlashMaterial = CreateEffectMaterial("FX_MuzzleFlash", muzzleFlashTexture, new Color(1f, 0.82f, 0.5f, 1f));
+        }
+        return runtimeMuzzleFlashMaterial;
+    }
+
+    Material GetMuzzleSmokeMaterial()
+    {
+        if (runtimeMuzzleSmokeMaterial == null)
+        {
+            runtimeMuzzleSmokeMaterial = CreateEffectMaterial("FX_MuzzleSmoke", muzzleSmokeTexture, new Color(0.6f, 0.58f, 0.55f, 0.5f));
+        }
+        return runtimeMuzzleSmokeMaterial;
+    }
+
+    void SpawnTracer(Vector3 from, Vector3 to)
+    {
+        float distance = Vector3.Distance(from, to);
+        if (!showBulletTracers || distance < 0.1f)
+        {
+            return;
+        }
+        if (runtimeTracerMaterial == null)
+        {
+            runtimeTracerMaterial = tracerMaterial != null ? tracerMaterial : CreateEffectMaterial("FX_Tracer", null, tracerColor);
+        }
+
+        // The streak leaves the muzzle and is at most tracerSegmentLength long.
+        LineRenderer line = new GameObject("Bullet_Tracer").AddComponent<LineRenderer>();
+        line.useWorldSpace = true;
+        line.positionCount = 2;
+        line.SetPosition(0, from);
+        line.SetPosition(1, from + (to - from) / distance * Mathf.Min(distance, tracerSegmentLength));
+        line.startWidth = 0.014f;
+        line.endWidth = 0.004f;
+        line.startColor = tracerColor;
+        line.endColor = new Color(tracerColor.r, tracerColor.g, tracerColor.b, 0f);
+        line.material = runtimeTracerMaterial;
+        Destroy(line.gameObject, tracerDuration);
+    }
+
+    void SpawnImpactEffect(Vector3 position, Vector3 normal, bool leaveMark)
+    {
+        Vector3 n = normal.sqrMagnitude > 0.0001f ? normal.normalized : Vector3.up;
+        if (useLegacyHitEffectPrefab && hitEffectPrefab != null)
+        {
+            Destroy(Instantiate(hitEffectPrefab, position, Quaternion.LookRotation(n)), 2f);
+        }
+        if (useProceduralShotVfx)
+        {
+            SpawnImpactSparks(position, n);
+        }
+        if (leaveMark)
+        {
+            SpawnBulletImpactMark(position, n);
+        }
+    }
+
+    void SpawnImpactSparks(Vector3 position, Vector3 normal)
+    {
+        GameObject sparksObject = new GameObject("Impact_Sparks");
+        sparksObject.transform.SetPositionAndRotation(position + normal * 0.01f, Quaternion.LookRotation(normal));
+        ParticleSystem sparks = sparksObject.AddComponent<ParticleSystem>();
+        ParticleSystem.MainModule main = sparks.main;
+        main.loop = false;
+        main.duration = 0.05f;
+        main.startLifetime = new ParticleSystem.MinMaxCurve(impactSparkLife * 0.4f, impactSparkLife);
+        main.startSpeed = new ParticleSystem.MinMaxCurve(1.5f, 5.5f);
+        main.startSize = new ParticleSystem.MinMaxCurve(0.012f, 0.03f);
+        main.startColor = new ParticleSystem.MinMaxGradient(new Color(1f, 0.85f, 0.5f, 1f), new Color(1f, 0.5f, 0.15f, 1f));
+        main.gravityModifier = 1f;
+        main.maxParticles = Mathf.Max(1, impactSparkCount);
+
+        ParticleSystem.EmissionModule emission = sparks.emission;
+        emission.enabled = true;
+        emission.rateOverTime = 0f;
+        emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)Mathf.Max(1, impactSparkCount)) });
+
+        ParticleSystem.ShapeModule shape = sparks.shape;
+        shape.enabled = true;
+        shape.shapeType = ParticleSystemShapeType.Cone;
+        shape.angle = 38f;
+        shape.radius = 0.01f;
+
+        if (runtimeSparkMaterial == null)
+        {
+            runtimeSparkTexture = CreateRadialTexture("FX_Spark", new Color(1f, 0.95f, 0.8f, 1f), new Color(1f, 0.6f, 0.2f, 0f));
+            runtimeSparkMaterial = CreateEffectMaterial("FX_Spark", runtimeSparkTexture, Color.white);
+        }
+        sparks.GetComponent<ParticleSystemRenderer>().material = runtimeSparkMaterial;
+        sparks.Play();
+        Destroy(sparksObject, impactSparkLife + 0.2f);
+    }
+
+    /// <summary>
+    /// A flat dark mark on the surface; the oldest goes once there are more than
+    /// maxBulletImpactMarks, and each is removed after bulletImpactMarkLife.
+    /// </summary>
+    void SpawnBulletImpactMark(Vector3 position, Vector3 normal)
+    {
+        if (runtimeBulletImpactMaterial == null)
+        {
+            runtimeBulletImpactTexture = CreateRadialTexture("FX_BulletHole", new Color(0.03f, 0.03f, 0.03f, 1f), new Color(0.2f, 0.19f, 0.18f, 0f));
+            runtimeBulletImpactMaterial = CreateEffectMaterial("FX_BulletHole", runtimeBulletImpactTexture, Color.white);
+        }
+
+        GameObject mark = GameObject.CreatePrimitive(PrimitiveType.Quad);
+        mark.name = "Bullet_Impact_Mark";
+        mark.transform.SetPositionAndRotation(position + normal * 0.004f, Quaternion.LookRotation(-normal));
+        mark.transform.localScale = Vector3.one * bulletImpactMarkSize;
+        ApplyPartMaterialAndRemoveCollider(mark, runtimeBulletImpactMaterial);
+        Destroy(mark, bulletImpactMarkLife);
+        bulletImpactMarks.Enqueue(mark);
+        while (bulletImpactMarks.Count > Mathf.Max(1, maxBulletImpactMarks))
+        {
+            GameObject oldest = bulletImpactMarks.Dequeue();
+            if (oldest != null)
+            {
+                Destroy(oldest);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The RPG's backblast: flame and smoke thrown out behind the launch tube.
+    /// </summary>
+    void SpawnRpgLaunchBackblastEffect(Vector3 position, Vector3 forward)
+    {
+        Vector3 direction = forward.sqrMagnitude > 0.0001f ? forward.normalized : transform.forward;
+        GameObject backblast = new GameObject("RPG_Backblast");
+        backblast.transform.SetPositionAndRotation(position - direction * 1.05f, Quaternion.LookRotation(-direction));
+        SpawnMuzzleFlameBurst(backblast.transform, -direction);
+        SpawnMuzzleSmokePuff(backblast.transform, -direction);
+        Destroy(backblast, 1.2f);
     }
 }

@@ -263,7 +263,7 @@ public class PracticeBotController : MonoBehaviour
         point = Vector3.zero;
         // A flare position of exactly zero is treated as "no objective placed".
         if (hud == null || hud.matchMode != ArenaGameMode.AssaultDefense ||
-            hud.matchState != ArenaMatchState.InProgress || hud.team == PlayerTeam.None ||
+            hud.matchState != ArenaMatchState.InProgress || hud.team == ArenaTeam.None ||
             hud.objectiveFlarePosition == Vector3.zero)
         {
             return false;
@@ -276,7 +276,7 @@ public class PracticeBotController : MonoBehaviour
         }
 
         if (hud.objectiveControlPhase == ObjectiveControlPhase.HelicopterActive &&
-            hud.objectiveOwnerTeam != PlayerTeam.None && hud.team != hud.objectiveOwnerTeam)
+            hud.objectiveOwnerTeam != ArenaTeam.None && hud.team != hud.objectiveOwnerTeam)
         {
             point = hud.objectiveFlarePosition;
             return true;
@@ -313,7 +313,7 @@ public class PracticeBotController : MonoBehaviour
         // Progress resets before the call, so a failed attempt starts a fresh hold rather than
         // retrying every frame.
         objectiveUseHeld = 0f;
-        manager.ServerTryUseObjective(hud, point);
+        manager.ServerUseObjectiveTerminal(hud.gameObject, point);
     }
 
     private void RotateTowardInterest(float dt)

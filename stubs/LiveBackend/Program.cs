@@ -53,14 +53,6 @@ public class LiveBackendServer
         listener = null;
     }
 
-    public void ForgetSessions()
-    {
-        lock (gate)
-        {
-            accountsByToken.Clear();
-        }
-    }
-
     private void Serve()
     {
         HttpListener current = listener;
