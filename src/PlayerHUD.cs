@@ -224,6 +224,10 @@ public partial class PlayerHUD : NetworkBehaviour
         // destroyed explicitly.
         if (canvas != null)
             Destroy(canvas.gameObject);
+        if (objectiveFlareVisual != null)
+            Destroy(objectiveFlareVisual);
+        if (objectiveHelicopterVisual != null)
+            Destroy(objectiveHelicopterVisual);
     }
 
     void Start()

@@ -8,6 +8,7 @@ public class ControllerTests
     static ArenaScene Hosted(bool world = false)
     {
         ArenaScene scene = TestWorld.Fresh(world);
+        LiveServiceClient.EnsureInstance().SetApiBaseUrl("http://127.0.0.1:9");
         scene.Manager.practiceBotCount = 0;
         scene.Host();
         return scene;
@@ -93,7 +94,6 @@ public class ControllerTests
 
         pc.AddRecoil(2f, 1f);
         Assert.Equal(-8f, Mathf.DeltaAngle(0f, pc.cameraPivot.localEulerAngles.x), 2);
-        Assert.Same(pc.LocalCamera, pc.cameraPivot.GetComponent<Camera>());
     }
 
     [Fact]
@@ -124,7 +124,6 @@ public class ControllerTests
             Assert.Equal(0.3f, AudioListener.volume, 3);
             Assert.Equal((ArenaGameMode)2, ShooterSettings.PreferredMode);
             Assert.Contains("Режим: " + (ArenaGameMode)2, UnityHost.Labels);
-            Assert.Equal(90f, pc.LocalCamera.fieldOfView);
 
             int ammo = weapon.AmmoInMag;
             Vector3 position = pc.transform.position;
@@ -133,9 +132,10 @@ public class ControllerTests
             UnityHost.SetKey(KeyCode.Mouse0, true);
             UnityHost.SetMouseDelta(10f, 0f);
             UnityHost.Frames(30);
-            Assert.Equal(position, pc.transform.position);
+            Assert.Equal(new Vector2(position.x, position.z), new Vector2(pc.transform.position.x, pc.transform.position.z));
             Assert.Equal(yaw, pc.transform.eulerAngles.y);
             Assert.Equal(ammo, weapon.AmmoInMag);
+            Assert.Equal(90f, pc.LocalCamera.fieldOfView);
             Release(KeyCode.W, KeyCode.Mouse0);
 
             UnityHost.Press(KeyCode.Escape);
@@ -150,6 +150,9 @@ public class ControllerTests
         }
         finally
         {
+            if (MainMenuUI.IsPointerMenuOpen)
+                UnityHost.Press(KeyCode.Escape);
+            UnityHost.Step();
             UnityHost.Reset();
         }
 

@@ -162,6 +162,7 @@ public class HelicopterTests
         Fire();
         int near = nearBefore - bots[0].health, far = farBefore - bots[1].health;
         Assert.Equal(ownerBefore, owner.health);
+        Assert.Equal(impact.y, GameObject.Find("Helicopter_Explosion").transform.position.y, 1);
         Assert.InRange(near, 40, 44);
         Assert.InRange(far, 14, near - 10);
 
