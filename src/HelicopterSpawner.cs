@@ -119,11 +119,13 @@ public class HelicopterSpawner : MonoBehaviour
             return;
         }
 
-        PickRoute(out currentStart, out currentEnd);
-        // Route endpoints are flattened to the altitude setting whatever height the route data
-        // holds.
-        currentStart.y = altitude;
-        currentEnd.y = altitude;
+        // Fixed route endpoints are flattened to the altitude setting whatever height the route
+        // data holds; floor routes already fly at altitude above the floor centre.
+        if (!PickRoute(out currentStart, out currentEnd))
+        {
+            currentStart.y = altitude;
+            currentEnd.y = altitude;
+        }
 
         Vector3 routeVector = currentEnd - currentStart;
         float routeDistance = routeVector.magnitude;
@@ -198,7 +200,7 @@ public class HelicopterSpawner : MonoBehaviour
             Destroy(formationRoot.gameObject);
     }
 
-    void PickRoute(out Vector3 routeStart, out Vector3 routeEnd)
+    bool PickRoute(out Vector3 routeStart, out Vector3 routeEnd)
     {
         if (useFloorBoundsForRoutes && SceneFloorUtility.TryGetFloorBounds(out Bounds bounds))
         {
@@ -224,7 +226,7 @@ public class HelicopterSpawner : MonoBehaviour
                 routeStart = center + new Vector3(-along * 0.8f, altitude, -across);
                 routeEnd = center + new Vector3(along * 0.8f, altitude, across);
             }
-            return;
+            return true;
         }
 
         int availableRoutes = Mathf.Min(
@@ -236,7 +238,7 @@ public class HelicopterSpawner : MonoBehaviour
         {
             routeStart = startPoint;
             routeEnd = endPoint;
-            return;
+            return false;
         }
 
         // Only the first min(starts, ends) entries are used, so an unpaired extra entry is
@@ -244,6 +246,7 @@ public class HelicopterSpawner : MonoBehaviour
         routeIndex = (routeIndex + 1) % availableRoutes;
         routeStart = routeStarts[routeIndex];
         routeEnd = routeEnds[routeIndex];
+        return false;
     }
 
     void BuildFormation()

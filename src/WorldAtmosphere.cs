@@ -46,6 +46,7 @@ public class WorldAtmosphere : MonoBehaviour
     private AudioClip rumbleClip;
     private double windPhase;
     private double windGustPhase;
+    private double windWhistlePhase;
     private double rumblePhase;
     private uint windNoiseState = 305441741;
     private uint rumbleNoiseState = 2738958700;
@@ -581,13 +582,14 @@ public class WorldAtmosphere : MonoBehaviour
             double gust = 0.68 + Math.Sin(windGustPhase * Math.PI * 2 * 0.055) * 0.22 + Math.Sin(windGustPhase * Math.PI * 2 * 0.017) * 0.10;
             // The whistle pitch drifts between 410 Hz and 630 Hz about once every five seconds.
             double tone = 520.0 + Math.Sin(windPhase * Math.PI * 2 * 0.19) * 110.0;
-            double tonal = Math.Sin(windPhase * Math.PI * 2 * tone) * 0.018;
+            double tonal = Math.Sin(windWhistlePhase * Math.PI * 2) * 0.018;
             data[i] = (float)((windFilter * 0.46f + windSlowFilter * 0.68f + tonal) * gust * 0.38);
 
             // Both phases advance in seconds, one sample per step, so the sine frequencies above
-            // are in hertz.
+            // are in hertz; the whistle phase advances in cycles of the current tone.
             windPhase += 1.0 / AudioSampleRate;
             windGustPhase += 1.0 / AudioSampleRate;
+            windWhistlePhase += tone / AudioSampleRate;
         }
     }
 

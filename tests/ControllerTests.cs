@@ -147,6 +147,10 @@ public class ControllerTests
             UnityHost.SetMouseDelta(10f, 0f);
             UnityHost.Step();
             Assert.Equal(30f, Mathf.DeltaAngle(yaw, pc.transform.eulerAngles.y), 2);
+            UnityHost.SetKey(KeyCode.Mouse0, true);
+            UnityHost.Frames(20);
+            Release(KeyCode.Mouse0);
+            Assert.True(weapon.AmmoInMag < ammo, "fired " + weapon.AmmoInMag + " " + ammo);
         }
         finally
         {

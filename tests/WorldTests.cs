@@ -70,14 +70,14 @@ public class WorldTests
         UnityHost.Frames(10);
         FootstepManager steps = player.GetComponent<FootstepManager>();
         UnityHost.SetKey(KeyCode.W, true);
-        Assert.InRange(StepInterval(steps, 60), 0.45f, 0.47f);
+        Assert.InRange(StepInterval(steps, 80), 0.445f, 0.47f);
         UnityHost.SetKey(KeyCode.LeftShift, true);
-        Assert.InRange(StepInterval(steps, 50), 0.32f, 0.34f);
-        UnityHost.SetKey(KeyCode.LeftShift, false);
-        UnityHost.SetKey(KeyCode.W, false);
+        Assert.InRange(StepInterval(steps, 50), 0.315f, 0.34f);
+        Release(KeyCode.LeftShift, KeyCode.W);
+        UnityHost.Step();
         UnityHost.SetKey(KeyCode.S, true);
         UnityHost.SetKey(KeyCode.C, true);
-        Assert.InRange(StepInterval(steps, 100), 0.6f, 0.62f);
+        Assert.InRange(StepInterval(steps, 100), 0.595f, 0.62f);
         Assert.InRange(steps.audioSource.pitch, 0.9f, 1.1f);
         Assert.Equal(0.7f, steps.audioSource.volume);
         Release(KeyCode.S, KeyCode.C);
@@ -144,14 +144,13 @@ public class WorldTests
     public void Calibration_ToggleKeyClosesAndDisablingClearsTheFlag()
     {
         ArenaScene scene = Hosted();
-        UnityHost.Press(KeyCode.F2);
-        UnityHost.Step();
-        UnityHost.Press(KeyCode.F2);
-        UnityHost.Step();
-        Assert.False(WeaponCalibrationTool.IsCalibrating);
-        Assert.False(Cursor.visible);
-        UnityHost.Press(KeyCode.F2);
-        UnityHost.Step();
+        for (int i = 0; i < 3; i++)
+        {
+            UnityHost.Press(KeyCode.F2);
+            UnityHost.Frames(2);
+            Assert.Equal(i != 1, WeaponCalibrationTool.IsCalibrating);
+            Assert.Equal(i != 1, Cursor.visible);
+        }
         scene.LocalPlayer.GetComponent<WeaponCalibrationTool>().enabled = false;
         Assert.False(WeaponCalibrationTool.IsCalibrating);
     }

@@ -29,7 +29,7 @@ namespace UnityEngine
     public static class Input
     {
         internal static readonly HashSet<KeyCode> sticky = new HashSet<KeyCode>(), once = new HashSet<KeyCode>();
-        static HashSet<KeyCode> held = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>();
+        static HashSet<KeyCode> held = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
         internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         internal static float mouseDx, mouseDy, frameDx, frameDy;
 
@@ -38,6 +38,7 @@ namespace UnityEngine
             prev = held;
             held = new HashSet<KeyCode>(sticky);
             held.UnionWith(once);
+            tapped = new HashSet<KeyCode>(once);
             frameDx = mouseDx;
             frameDy = mouseDy;
         }
@@ -48,13 +49,13 @@ namespace UnityEngine
         }
         internal static void Clear()
         {
-            sticky.Clear(); once.Clear(); held.Clear(); prev.Clear(); axes.Clear();
+            sticky.Clear(); once.Clear(); held.Clear(); prev.Clear(); tapped.Clear(); axes.Clear();
             mouseDx = mouseDy = frameDx = frameDy = 0f;
             mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         }
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !prev.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => held.Contains(key) && (!prev.Contains(key) || tapped.Contains(key));
         public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && prev.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);

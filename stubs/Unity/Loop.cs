@@ -34,13 +34,14 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float t, dt, udt, ut;
+        internal static double t, ut;
+        internal static float dt, udt;
         internal static int frames;
-        public static float time => t;
+        public static float time => (float)t;
         public static float deltaTime => dt;
         public static float unscaledDeltaTime => udt;
-        public static float unscaledTime => ut;
-        public static float realtimeSinceStartup => ut;
+        public static float unscaledTime => (float)ut;
+        public static float realtimeSinceStartup => (float)ut;
         public static int frameCount => frames;
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
@@ -201,7 +202,7 @@ namespace UnityEngine
         internal static void ScheduleDestroy(Object obj, float delay)
         {
             if (obj is null) return;
-            doomed.Add((obj, delay > 0f ? Time.t + delay : float.NegativeInfinity));
+            doomed.Add((obj, delay > 0f ? Time.time + delay : float.NegativeInfinity));
         }
 
         internal static void DestroyNow(Object obj)
@@ -238,7 +239,7 @@ namespace UnityEngine
             if (routine == null) throw new NullReferenceException("routine is null");
             if (!owner.go.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
+                Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
                 return null;
             }
             var co = new Coroutine { owner = owner, routine = routine };
@@ -273,7 +274,7 @@ namespace UnityEngine
                 if (y is IEnumerator inner) { co.stack.Push(inner); continue; }
                 co.wait = y;
                 co.frame = Time.frames;
-                if (y is WaitForSeconds w) co.until = Time.t + w.seconds;
+                if (y is WaitForSeconds w) co.until = Time.time + w.seconds;
                 return;
             }
         }
@@ -283,7 +284,7 @@ namespace UnityEngine
             if (co.frame >= Time.frames) return false;
             switch (co.wait)
             {
-                case WaitForSeconds _: return Time.t >= co.until;
+                case WaitForSeconds _: return Time.time >= co.until;
                 case Coroutine other: return other.done;
                 case AsyncOperation op: return op.isDone;
                 default: return true;
@@ -346,9 +347,9 @@ namespace UnityEngine
             }
             while (true)
             {
-                var due = doomed.Where(d => d.due <= Time.t).ToList();
+                var due = doomed.Where(d => d.due <= Time.time).ToList();
                 if (due.Count == 0) break;
-                doomed.RemoveAll(d => d.due <= Time.t);
+                doomed.RemoveAll(d => d.due <= Time.time);
                 foreach (var d in due) DestroyNow(d.obj);
             }
             Input.EndFrame();
@@ -361,6 +362,8 @@ namespace UnityEngine
 
         public static void Reset()
         {
+            // Unloads the scene as Unity does (OnDisable, OnDestroy), then drops what is left.
+            foreach (GameObject g in all.Where(x => x.transform.par == null).ToList()) DestroyNow(g);
             foreach (GameObject g in all)
             {
                 g.destroyed = true;
@@ -369,7 +372,8 @@ namespace UnityEngine
             all.Clear();
             routines.Clear();
             doomed.Clear();
-            Time.t = Time.dt = Time.udt = Time.ut = 0f;
+            Time.t = Time.ut = 0;
+            Time.dt = Time.udt = 0f;
             Time.frames = 0;
             Time.timeScale = 1f;
             Input.Clear();

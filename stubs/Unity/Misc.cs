@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): inspector and script attributes, animation curves, gradients, scenes and other small types.
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.SceneManagement): inspector and script attributes and the active scene.
 using System;
 using System.Collections.Generic;
 

@@ -248,6 +248,7 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p is null && par is null || ReferenceEquals(p, par)) return;
+            if (!(p is null) && p.IsChildOf(this)) { Debug.LogError("Cannot parent " + go.name + " under itself or its child " + p.go.name); return; }
             Vector3 wp = position, ws = lossyScale;
             Quaternion wr = rotation;
             par?.kids.Remove(this);
