@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using kcp2k;
 using Mirror;
 using UnityEngine;
@@ -78,6 +79,25 @@ public class ArenaScene
     {
         UnityHost.QueueClick("Хост (сервер + клиент)");
         UnityHost.Frames(3);
+    }
+
+    /// <summary>
+    /// What a camera would show of the world, for the screen command: fog, clouds, a flying
+    /// formation and the tank on the bridge.
+    /// </summary>
+    public static List<string> WorldLines()
+    {
+        var lines = new List<string>();
+        GameObject clouds = GameObject.Find("Moving_Clouds");
+        if (clouds != null)
+            lines.Add($"[мир] облака: {clouds.transform.childCount}, туман {RenderSettings.fogStartDistance}–{RenderSettings.fogEndDistance}");
+        GameObject pass = GameObject.Find("MI24_Formation_Pass");
+        if (pass != null)
+            lines.Add($"[мир] вертолёты: {pass.transform.childCount} над {pass.transform.position}");
+        GameObject tank = GameObject.Find("Tank");
+        if (tank != null)
+            lines.Add($"[мир] танк на мосту: {tank.transform.position}");
+        return lines;
     }
 
     private static GameObject Prop(string name, Vector3 position, Vector3 size)

@@ -113,6 +113,7 @@ public static class Program
             }
         }
 
+        lines.AddRange(ArenaScene.WorldLines());
         foreach (string label in UnityHost.Labels)
         {
             lines.Add("[текст] " + label);

@@ -31,8 +31,8 @@ public class WeaponCalibrationTool : MonoBehaviour
             controller = GetComponent<PlayerController>();
 
         // The toggle opens the window and frees the cursor, or closes it and locks the cursor
-        // again for mouselook.
-        if (Input.GetKeyDown(toggleKey))
+        // again for mouselook. Only the local player's copy answers; bots carry the same prefab.
+        if (Input.GetKeyDown(toggleKey) && (controller == null || controller.isLocalPlayer))
         {
             showUI = !showUI;
             IsCalibrating = showUI;

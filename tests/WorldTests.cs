@@ -10,7 +10,6 @@ public class WorldTests
     {
         ArenaScene scene = TestWorld.Fresh(true);
         LiveServiceClient.EnsureInstance().SetApiBaseUrl("http://127.0.0.1:9");
-        scene.Manager.practiceBotCount = 0;
         scene.Host();
         return scene;
     }
