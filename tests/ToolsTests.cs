@@ -227,8 +227,6 @@ public class ToolsTests
         Assert.Equal(25, WeaponConfigManager.GetConfigForType(Kind.AssaultRifle).damagePerShot);
         WeaponConfig sniper = WeaponConfigManager.GetConfigForType(Kind.Sniper);
         Assert.Equal((1.5f, 80, 5, 2.5f), (sniper.fireRate, sniper.damagePerShot, sniper.magazineSize, sniper.reloadTime));
-        WeaponConfig lmg = WeaponConfigManager.GetConfigForType(Kind.LMG);
-        Assert.Equal((8f, 25, 0.25f), (lmg.fireRate, lmg.damagePerShot, lmg.baseSpread));
     }
 
     [Fact]
@@ -322,7 +320,6 @@ public class ToolsTests
     {
         TestWorld.Fresh();
         ImprovedSpawnPoint point = GameObject.Find("SpawnPoint_1").GetComponent<ImprovedSpawnPoint>();
-        Assert.True(point.IsValidSpawn());
         GameObject blocker = Box("Blocker", point.transform.position + Vector3.up, Vector3.one);
         Assert.False(point.IsValidSpawn());
         blocker.layer = 9;

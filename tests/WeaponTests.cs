@@ -56,12 +56,14 @@ public class WeaponTests
         UnityHost.SetKey(key, false);
     }
 
-    // One shot of the AK at a bot standing at the given distance and lift; returns the damage.
+    // One shot of the AK at a bot at the given distance down -z (clear of the props) and lift;
+    // returns the damage.
     static int DamageOfOneShot(float distance, float lift)
     {
         ArenaScene scene = Live(1);
+        scene.LocalPlayer.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
         PlayerHUD bot = Bots()[0];
-        bot.transform.position = new Vector3(0f, lift, distance);
+        bot.transform.position = new Vector3(0f, lift, -distance);
         Press(KeyCode.Mouse0);
         return bot.maxHealth - bot.health;
     }

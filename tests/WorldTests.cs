@@ -140,7 +140,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void Calibration_ToggleKeyClosesAndDisablingClearsTheFlag()
+    public void Calibration_OnlyTheLocalCopyTogglesAndDisablingClearsTheFlag()
     {
         ArenaScene scene = Hosted();
         for (int i = 0; i < 3; i++)
@@ -149,6 +149,7 @@ public class WorldTests
             UnityHost.Frames(2);
             Assert.Equal(i != 1, WeaponCalibrationTool.IsCalibrating);
             Assert.Equal(i != 1, Cursor.visible);
+            Assert.Equal(i != 1 ? 1 : 0, UnityHost.Labels.Count(l => l == "Настройка оружия"));
         }
         scene.LocalPlayer.GetComponent<WeaponCalibrationTool>().enabled = false;
         Assert.False(WeaponCalibrationTool.IsCalibrating);
