@@ -155,7 +155,7 @@ public class WeaponCalibrationTool : MonoBehaviour
     /// Draws one row with the label, slider and value at two decimals, and returns the slider
     /// value; the slider keeps it within min..max.
     /// </summary>
-    private float SliderLabel(string label, float value, float min, float max)
+    public static float SliderLabel(string label, float value, float min, float max)
     {
         GUILayout.BeginHorizontal();
         GUILayout.Label(label, GUILayout.Width(150));

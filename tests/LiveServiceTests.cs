@@ -79,11 +79,8 @@ public class LiveServiceTests : IDisposable
     [Fact]
     public void TakenNameLogsInAfter409AndWrongPasswordIsRefused()
     {
-        using (var http = new HttpClient())
-        {
-            var body = new StringContent("{\"username\":\"guest_taken\",\"password\":\"pw\",\"displayName\":\"Ветеран\"}", Encoding.UTF8, "application/json");
-            Assert.Equal(HttpStatusCode.OK, http.PostAsync(server.BaseUrl + "/auth/register", body).Result.StatusCode);
-        }
+        string account = "{\"username\":\"guest_taken\",\"password\":\"pw\",\"displayName\":\"Ветеран\"}";
+        Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Post, "/auth/register", null, account));
 
         PlayerPrefs.SetString("fps.live.guestUsername", "guest_taken");
         PlayerPrefs.SetString("fps.live.guestPassword", "wrong");
@@ -144,10 +141,25 @@ public class LiveServiceTests : IDisposable
 
     private HttpStatusCode Me(string token)
     {
+        return Call(HttpMethod.Get, "/me", token, null);
+    }
+
+    private HttpStatusCode Call(HttpMethod method, string route, string token, string json)
+    {
         using (var http = new HttpClient())
+        using (var request = new HttpRequestMessage(method, server.BaseUrl + route))
         {
-            http.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
-            return http.GetAsync(server.BaseUrl + "/me").Result.StatusCode;
+            if (token != null)
+            {
+                request.Headers.Add("Authorization", "Bearer " + token);
+            }
+
+            if (json != null)
+            {
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+
+            return http.Send(request).StatusCode;
         }
     }
 

@@ -255,14 +255,14 @@ public class LiveBackendServer
         public Profile profile = new Profile();
     }
 
-    private class Credentials
+    public class Credentials
     {
         public string username;
         public string password;
         public string displayName;
     }
 
-    private class MatchResult
+    public class MatchResult
     {
         public int kills;
         public int deaths;
