@@ -112,6 +112,35 @@ public class LiveServiceTests : IDisposable
         Assert.False(Submit(client, 100, 0, 1, 0));
     }
 
+    [Fact]
+    public void HostingRunsTheGuestSessionAndAFinishedMatchSubmitsTheLocalResult()
+    {
+        ArenaScene scene = ArenaScene.Build(false);
+        LiveServiceClient client = Client(server.BaseUrl);
+        scene.Manager.warmupSeconds = 0.1f;
+        scene.Manager.matchSeconds = 1f;
+        scene.Host();
+        for (int i = 0; i < 200 && !client.HasProfile; i++)
+        {
+            UnityHost.Step();
+            Thread.Sleep(5);
+        }
+
+        UnityHost.Frames(20);
+        PlayerHUD local = scene.LocalPlayer.GetComponent<PlayerHUD>();
+        PlayerHUD bot = Array.Find(UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsSortMode.None), hud => hud.isPracticeBot);
+        bot.TakeDamage(1000, local.netId);
+        for (int i = 0; i < 400 && client.Profile.stats.matches == 0; i++)
+        {
+            UnityHost.Step();
+            Thread.Sleep(5);
+        }
+
+        Assert.Equal(1, client.Profile.stats.matches);
+        Assert.Equal(1, client.Profile.season.kills);
+        Assert.Equal("AS VAL: 1/10 убийств", client.GetAsValProgressText());
+    }
+
     private static LiveServiceClient Client(string url)
     {
         LiveServiceClient client = LiveServiceClient.EnsureInstance();

@@ -188,8 +188,6 @@ public class LiveBackendServer
         stats.matches += 1;
         stats.objectiveScore += Math.Max(0, result.objectiveScore);
         season.kills += Math.Max(0, result.kills);
-        season.seasonXp += Math.Max(0, result.kills) * 100 + Math.Max(0, result.wins) * 500 + Math.Max(0, result.objectiveScore);
-        season.level = 1 + season.seasonXp / 1000;
         season.asValKillsRemaining = Math.Max(0, season.asValKillRequirement - season.kills);
         if (!season.asValUnlocked && season.asValKillsRemaining == 0)
         {
