@@ -98,6 +98,8 @@ public class HudTests
 
         RectTransform line = Widget("Line0").GetComponent<RectTransform>();
         float restGap = line.anchoredPosition.y;
+        Vector3 away = local.transform.position - bot.transform.position;
+        local.transform.rotation = Quaternion.LookRotation(new Vector3(away.x, 0f, away.z));
         int magBefore = weapon.AmmoInMag;
         UnityHost.SetKey(KeyCode.Mouse0, true);
         UnityHost.Frames(20);

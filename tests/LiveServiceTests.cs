@@ -118,7 +118,7 @@ public class LiveServiceTests : IDisposable
         ArenaScene scene = ArenaScene.Build(false);
         LiveServiceClient client = Client(server.BaseUrl);
         scene.Manager.warmupSeconds = 0.1f;
-        scene.Manager.matchSeconds = 1f;
+        scene.Manager.scoreLimit = 1;
         scene.Host();
         for (int i = 0; i < 200 && !client.HasProfile; i++)
         {
