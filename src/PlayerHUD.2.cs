@@ -29,11 +29,6 @@ public partial class PlayerHUD : NetworkBehaviour
     [TargetRpc]
     private void TargetShowHitMarker(NetworkConnection target, bool headshot)
     {
-        if (!isLocalPlayer)
-        {
-            return;
-        }
-
         hitMarker.SetActive(true);
         hitMarkerDuration = 0.2f;
         hitMarkerTimer = hitMarkerDuration;

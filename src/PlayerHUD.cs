@@ -1143,7 +1143,7 @@ public partial class PlayerHUD : NetworkBehaviour
 
     void UpdateWorldMarkers()
     {
-        Camera cam = GetComponentInChildren<Camera>();
+        Camera cam = GetComponent<PlayerController>().LocalCamera;
         foreach (PlayerHUD player in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
         {
             if (player != this && !worldMarkers.Exists(marker => marker.player == player))
@@ -1420,9 +1420,6 @@ public partial class PlayerHUD : NetworkBehaviour
     [TargetRpc]
     void TargetShowDeathDetails(NetworkConnection target, string attackerLabel, string weaponName, bool headshot)
     {
-        if (!isLocalPlayer)
-            return;
-
         deathPanel.SetActive(true);
         deathTitleText.text = headshot ? "ВЫ УБИТЫ В ГОЛОВУ" : "ВЫ УБИТЫ";
         deathSourceText.text = "УБИЙЦА: " + attackerLabel + "   ОРУЖИЕ: " + weaponName;
@@ -1433,18 +1430,12 @@ public partial class PlayerHUD : NetworkBehaviour
     [TargetRpc]
     void TargetUpdateRespawnTimer(NetworkConnection target, int secondsRemaining)
     {
-        if (!isLocalPlayer)
-            return;
-
         deathTimerText.text = "ВОЗРОЖДЕНИЕ ЧЕРЕЗ " + secondsRemaining;
     }
 
     [TargetRpc]
     void TargetHideDeathScreen(NetworkConnection target)
     {
-        if (!isLocalPlayer)
-            return;
-
         deathPanel.SetActive(false);
         damageVignetteTimer = 0f;
         PlayRespawnSound(0.8f);
@@ -1453,9 +1444,6 @@ public partial class PlayerHUD : NetworkBehaviour
     [TargetRpc]
     void TargetShowKillMarker(NetworkConnection target, string victimLabel, string weaponName, bool headshot)
     {
-        if (!isLocalPlayer)
-            return;
-
         killMarker.SetActive(true);
         killMarkerDuration = 0.5f;
         killMarkerTimer = killMarkerDuration;

@@ -123,7 +123,7 @@ public class ControllerTests
             Assert.Equal(6f, ShooterSettings.Sensitivity);
             Assert.Equal(0.3f, AudioListener.volume, 3);
             Assert.Equal((ArenaGameMode)2, ShooterSettings.PreferredMode);
-            Assert.Contains("Режим: " + (ArenaGameMode)2, UnityHost.Labels);
+            Assert.Contains("Режим: Быстрый матч", UnityHost.Labels);
 
             int ammo = weapon.AmmoInMag;
             Vector3 position = pc.transform.position;
