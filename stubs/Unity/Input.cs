@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (UnityEngine): keyboard, mouse and touch input fed by the host.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -24,13 +23,10 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
 
-
-
     public static class Input
     {
         internal static readonly HashSet<KeyCode> sticky = new HashSet<KeyCode>(), once = new HashSet<KeyCode>();
         static HashSet<KeyCode> held = new HashSet<KeyCode>(), prev = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
-        internal static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
         internal static float mouseDx, mouseDy, frameDx, frameDy;
 
         internal static void BeginFrame()
@@ -49,24 +45,18 @@ namespace UnityEngine
         }
         internal static void Clear()
         {
-            sticky.Clear(); once.Clear(); held.Clear(); prev.Clear(); tapped.Clear(); axes.Clear();
+            sticky.Clear(); once.Clear(); held.Clear(); prev.Clear(); tapped.Clear();
             mouseDx = mouseDy = frameDx = frameDy = 0f;
-            mousePosition = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         }
 
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && (!prev.Contains(key) || tapped.Contains(key));
-        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && prev.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition { get; set; } = new Vector3(960f, 540f, 0f);
         public static bool touchSupported => UnityHost.TouchSupported;
-        public static int touchCount => 0;
 
         public static float GetAxisRaw(string name)
         {
-            if (axes.TryGetValue(name, out float v)) return v;
             switch (name)
             {
                 case "Mouse X": return frameDx;
@@ -85,6 +75,5 @@ namespace UnityEngine
         public static void SetKey(KeyCode key, bool held) { if (held) Input.sticky.Add(key); else Input.sticky.Remove(key); }
         public static void Press(KeyCode key) => Input.once.Add(key);
         public static void SetMouseDelta(float dx, float dy) { Input.mouseDx = dx; Input.mouseDy = dy; }
-        public static void SetAxis(string name, float value) => Input.axes[name] = value;
     }
 }

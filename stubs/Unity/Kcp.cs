@@ -5,8 +5,6 @@ namespace kcp2k
     {
         public ushort Port = 7777;
 
-        public override bool Available() => true;
-
         public override string ToString() => $"KCP [{Port}]";
     }
 }

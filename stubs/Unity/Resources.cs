@@ -15,12 +15,8 @@ namespace UnityEngine
             UnityHost.Resetting += () => loaded.Clear();
         }
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
-        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-
         // The asset kind comes from the file's extension, as the importer decides it; a kind other than the one asked for gives null.
-        public static Object Load(string path, Type systemTypeInstance)
+        public static T Load<T>(string path) where T : Object
         {
             if (!loaded.TryGetValue(path, out Object asset) || asset == null)
             {
@@ -29,7 +25,7 @@ namespace UnityEngine
                     return null;
                 loaded[path] = asset;
             }
-            return systemTypeInstance.IsInstanceOfType(asset) ? asset : null;
+            return asset as T;
         }
 
         private static Object Import(string path)
