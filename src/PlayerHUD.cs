@@ -1211,32 +1211,27 @@ public partial class PlayerHUD : NetworkBehaviour
     void UpdateHitMarkerFeedback()
     {
         crosshairFeedbackPulse = Mathf.MoveTowards(crosshairFeedbackPulse, 0f, Time.deltaTime * 4f);
-        if (!hitMarker.activeSelf)
-            return;
-
-        hitMarkerTimer -= Time.deltaTime;
-        float t = Mathf.Clamp01(hitMarkerTimer / Mathf.Max(0.01f, hitMarkerDuration));
-        hitMarkerRT.localScale = Vector3.one * Mathf.Lerp(1f, 1.4f, t);
-        Color color = hitMarkerImage.color;
-        color.a = t;
-        hitMarkerImage.color = color;
-        if (hitMarkerTimer <= 0f)
-            hitMarker.SetActive(false);
+        FadeMarker(hitMarker, hitMarkerRT, hitMarkerImage, ref hitMarkerTimer, hitMarkerDuration, 1.4f);
     }
 
     void UpdateKillMarkerFeedback()
     {
-        if (!killMarker.activeSelf)
+        FadeMarker(killMarker, killMarkerRT, killMarkerImage, ref killMarkerTimer, killMarkerDuration, 1.7f);
+    }
+
+    static void FadeMarker(GameObject marker, RectTransform rect, Image image, ref float timer, float duration, float startScale)
+    {
+        if (!marker.activeSelf)
             return;
 
-        killMarkerTimer -= Time.deltaTime;
-        float t = Mathf.Clamp01(killMarkerTimer / Mathf.Max(0.01f, killMarkerDuration));
-        killMarkerRT.localScale = Vector3.one * Mathf.Lerp(1f, 1.7f, t);
-        Color color = killMarkerImage.color;
+        timer -= Time.deltaTime;
+        float t = Mathf.Clamp01(timer / Mathf.Max(0.01f, duration));
+        rect.localScale = Vector3.one * Mathf.Lerp(1f, startScale, t);
+        Color color = image.color;
         color.a = t;
-        killMarkerImage.color = color;
-        if (killMarkerTimer <= 0f)
-            killMarker.SetActive(false);
+        image.color = color;
+        if (timer <= 0f)
+            marker.SetActive(false);
     }
 
     void UpdateHitFeedbackText()
