@@ -188,23 +188,35 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J08_GrapplePullsThePlayerToTheWallAndDeathReleasesIt()
+    public void J08_GrapplePullsThePlayerOverTheWallEndsByItselfAndDeathReleasesIt()
     {
         ArenaScene scene = Live(0);
         PlayerWeapon weapon = Weapon(scene);
         Transform player = scene.LocalPlayer.transform;
         player.position = new Vector3(0f, 0f, 8f);
         Press(KeyCode.Alpha4);
+        UnityHost.SetMouseDelta(0f, 5f);
         UnityHost.Step();
 
+        // Hooked near the wall's top edge, the pull lifts the player and ends by itself at the anchor.
         Press(KeyCode.Mouse0);
         Assert.True(weapon.IsGrappling);
         LineRenderer cable = player.Find("Grapple_Cable").GetComponent<LineRenderer>();
         Assert.True(cable.enabled);
+        UnityHost.SetKey(KeyCode.W, true);
+        Until(() => !weapon.IsGrappling, 1.5f);
+        Assert.False(cable.enabled);
+        Assert.True(player.position.y > 4f && player.position.z > 22.5f, "at the anchor: " + player.position);
+        UnityHost.Frames(15);
+        UnityHost.SetKey(KeyCode.W, false);
         UnityHost.Frames(30);
-        Assert.True(player.position.z > 15f, "pulled toward the wall: " + player.position);
-        Assert.True(weapon.IsGrappling);
+        Assert.Equal(4f, player.position.y, 2);
 
+        // The next click fires a new cable at the floor beyond at once; death lets it go.
+        UnityHost.SetMouseDelta(0f, -40f);
+        UnityHost.Step();
+        Press(KeyCode.Mouse0);
+        Assert.True(weapon.IsGrappling);
         scene.LocalPlayer.GetComponent<PlayerHUD>().TakeDamage(500, 0, Vector3.zero, false, "");
         UnityHost.Step();
         Assert.False(weapon.IsGrappling);
