@@ -754,7 +754,13 @@ public partial class PlayerHUD : NetworkBehaviour
     void RpcDie() { isDead = true; SetGameplayActive(false); }
 
     [ClientRpc]
-    void RpcRespawn() { isDead = false; SetGameplayActive(true); }
+    void RpcRespawn()
+    {
+        isDead = false;
+        SetGameplayActive(true);
+        // A match reset ends a flight in progress, so the respawned body is not flown and walked at once.
+        weapon?.StopHelicopterControlLocal(true);
+    }
 
     static PlayerHUD FindLocalHud()
     {

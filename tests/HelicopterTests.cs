@@ -104,6 +104,41 @@ public class HelicopterTests
     }
 
     [Fact]
+    public void FlightEndsAtTheMatchResetAndWithThePlayerWhenTheHostStops()
+    {
+        ArenaScene scene = TestWorld.Fresh();
+        scene.Manager.finishedSeconds = 1f;
+        PlayerWeapon weapon = Live(scene, 0);
+        Transform pivot = Cam(scene).transform.parent;
+        Call();
+        Assert.True(weapon.IsHelicopterUltimateActive);
+        scene.Manager.scoreLimit = 0;
+
+        // The reset to the next warmup ends the flight: W moves only the player again.
+        Until(() => scene.LocalPlayer.GetComponent<PlayerHUD>().matchState == ArenaMatchState.Finished, 0.1f);
+        scene.Manager.scoreLimit = 25;
+        Until(() => scene.LocalPlayer.GetComponent<PlayerHUD>().matchState == ArenaMatchState.Warmup, 1.5f);
+        Assert.False(weapon.IsHelicopterUltimateActive);
+        Assert.Same(pivot, Cam(scene).transform.parent);
+        Vector3 start = scene.LocalPlayer.transform.position;
+        UnityHost.SetKey(KeyCode.W, true);
+        UnityHost.Frames(30);
+        UnityHost.SetKey(KeyCode.W, false);
+        Assert.True(Vector3.Distance(start, scene.LocalPlayer.transform.position) > 1f);
+
+        // Stopping the host mid-flight takes the helicopter and its camera along with the player.
+        Until(() => scene.Manager.IsMatchLive(), 1f);
+        UnityHost.Frames(600);
+        Call();
+        Assert.True(weapon.IsHelicopterUltimateActive);
+        UnityHost.QueueClick("Остановить");
+        UnityHost.Frames(2);
+        Assert.Null(GameObject.Find("PlayerHelicopter"));
+        scene.Host();
+        Assert.Same(Cam(scene), Camera.main);
+    }
+
+    [Fact]
     public void CallIsDeniedBeforeTheMatchIsLive_ThenStartsOverThePlayerInsideTheFloorAndFliesWithinLimits()
     {
         ArenaScene scene = TestWorld.Fresh();
