@@ -1,7 +1,6 @@
 public enum ObjectiveControlPhase
 {
     Idle,
-    TerminalActive,
     HelicopterInbound,
     HelicopterActive
 }

@@ -255,7 +255,7 @@ public class PracticeBotController : MonoBehaviour
 
     /// <summary>
     /// Gives a point only in an in-progress Assault/Defense match with a team and a set flare
-    /// position: always while the terminal is active, and while the helicopter is active only for
+    /// position: always while the terminal is free (Idle), and while the helicopter is active only for
     /// the team that does not own the objective.
     /// </summary>
     private bool TryGetObjectiveMoveTarget(out Vector3 point)
@@ -269,7 +269,7 @@ public class PracticeBotController : MonoBehaviour
             return false;
         }
 
-        if (hud.objectiveControlPhase == ObjectiveControlPhase.TerminalActive)
+        if (hud.objectiveControlPhase == ObjectiveControlPhase.Idle)
         {
             point = hud.objectiveFlarePosition;
             return true;
