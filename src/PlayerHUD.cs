@@ -1087,7 +1087,8 @@ public partial class PlayerHUD : NetworkBehaviour
         if (!string.IsNullOrEmpty(objectiveStatusText))
             line += "\n" + objectiveStatusText;
         string action;
-        if (!isDead && CanUseObjectiveTerminal(out action))
+        // The prompt shows only where HandleObjectiveInput would take F: in a live match.
+        if (!isDead && matchState == ArenaMatchState.InProgress && CanUseObjectiveTerminal(out action))
         {
             int percent = Mathf.RoundToInt(objectiveUseHeldSeconds / Mathf.Max(0.5f, objectiveTerminalHackSeconds) * 100f);
             line += "\n[F] " + action + (percent > 0 ? "  " + percent + "%" : "");
