@@ -156,6 +156,27 @@ public class MatchTests
     }
 
     [Fact]
+    public void J14_ABotWalksToTheFreeTerminalAndCallsTheHelicopterForItsTeam()
+    {
+        ArenaScene scene = Arena(ArenaGameMode.AssaultDefense, 1, m => m.objectiveTerminalHackSeconds = 1f);
+        PlayerHUD local = Local(scene);
+        PlayerHUD bot = Bots()[0];
+        bot.GetComponent<PracticeBotController>().attackRange = 0f;
+        Until(() => scene.Manager.IsMatchLive(), 2f);
+        UnityHost.Step();
+        Vector3 flare = local.objectiveFlarePosition;
+        scene.LocalPlayer.transform.position = flare + new Vector3(flare.x > 0f ? -20f : 20f, 0f, 0f);
+        bot.transform.position = flare + new Vector3(0f, 0f, flare.z > 0f ? -8f : 8f);
+
+        Until(() => Vector3.Distance(bot.transform.position, flare) <= 2.5f, 4f);
+        Assert.Equal(ObjectiveControlPhase.Idle, local.objectiveControlPhase);
+        Until(() => local.objectiveControlPhase == ObjectiveControlPhase.HelicopterInbound, 1.2f);
+        Assert.Equal(bot.team, local.objectiveOwnerTeam);
+        Assert.True(Shows("ВЕРТОЛЕТ ВЫЗВАН"));
+        Assert.True(Shows("ВЕРТОЛЕТ (" + (bot.team == ArenaTeam.Attackers ? "АТАКА" : "ЗАЩИТА") + ") ПРИБУДЕТ"));
+    }
+
+    [Fact]
     public void Match_WaitsForAHumanBeforeWarmup()
     {
         ArenaScene scene = TestWorld.Fresh();
@@ -197,8 +218,10 @@ public class MatchTests
         m.ServerUseObjectiveTerminal(scene.LocalPlayer, flare);
         UnityHost.Step();
         Assert.Equal(ObjectiveControlPhase.Idle, local.objectiveControlPhase);
+        Assert.False(Shows("[F]"));
 
         Until(() => m.IsMatchLive(), 2f);
+        Until(() => Shows("[F] ВЫЗОВ ВЕРТОЛЕТА"), 0.1f);
         scene.LocalPlayer.transform.position = flare + new Vector3(4f, 0f, 0f);
         m.ServerUseObjectiveTerminal(scene.LocalPlayer, flare);
         UnityHost.Step();
