@@ -67,6 +67,10 @@ public static class Program
                 case "click":
                     UnityHost.QueueClick(rest);
                     UnityHost.Step();
+                    if (UnityHost.DroppedClicks.Count > 0)
+                    {
+                        Console.WriteLine("Нет такой кнопки: " + rest);
+                    }
                     break;
                 case "type":
                     string[] text = rest.Split(' ', 2);

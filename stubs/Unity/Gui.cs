@@ -30,13 +30,20 @@ namespace UnityEngine
         internal static readonly List<string> clicks = new List<string>();
         internal static readonly Dictionary<int, string> texts = new Dictionary<int, string>();
         internal static readonly Dictionary<int, float> sliders = new Dictionary<int, float>();
-        internal static List<string> labels = new List<string>(), buttons = new List<string>(), fields = new List<string>();
+        internal static List<string> labels = new List<string>(), buttons = new List<string>(), fields = new List<string>(), dropped = new List<string>();
         static int textIndex, sliderIndex;
 
         internal static void BeginPass(int pass)
         {
             labels = new List<string>(); buttons = new List<string>(); fields = new List<string>();
             textIndex = sliderIndex = 0;
+        }
+
+        // A queued click that no button drawn in this frame took is dropped, not kept for a later frame.
+        internal static void EndFrame()
+        {
+            dropped = new List<string>(clicks);
+            clicks.Clear();
         }
 
         internal static void Clear()
@@ -103,5 +110,6 @@ namespace UnityEngine
         public static IReadOnlyList<string> Labels => GUI.labels;
         public static IReadOnlyList<string> Buttons => GUI.buttons;
         public static IReadOnlyList<string> Fields => GUI.fields;
+        public static IReadOnlyList<string> DroppedClicks => GUI.dropped;
     }
 }

@@ -332,6 +332,7 @@ namespace UnityEngine
                 GUI.BeginPass(pass);
                 foreach (Behaviour b in gui) if (b.enabledState && !b.destroyed) Call(b, "OnGUI");
             }
+            GUI.EndFrame();
             while (true)
             {
                 var due = doomed.Where(d => d.due <= Time.time).ToList();
