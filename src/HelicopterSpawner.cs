@@ -372,7 +372,7 @@ public class HelicopterSpawner : MonoBehaviour
     {
         // Scans inactive objects too, and destroys any object whose name contains one of these
         // substrings, case-insensitively.
-        Transform[] transforms = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include);
+        Transform[] transforms = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
         foreach (Transform transform in transforms)
         {
             if (transform == null)

@@ -51,7 +51,7 @@ public partial class PlayerHUD : NetworkBehaviour
             return;
         }
 
-        foreach (PlayerHUD unit in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        foreach (PlayerHUD unit in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             if (unit.netId == attackerId && unit.connectionToClient != null)
             {

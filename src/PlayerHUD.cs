@@ -520,7 +520,7 @@ public partial class PlayerHUD : NetworkBehaviour
 
         // Scans every active PlayerHUD for each kill or label lookup. The cost grows with player
         // count, and an inactive attacker is never found, so it gets no credit.
-        PlayerHUD[] allUnits = FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude);
+        PlayerHUD[] allUnits = FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         foreach (var unit in allUnits)
         {
             if (unit != null && unit.netId == attackerId)
@@ -540,7 +540,7 @@ public partial class PlayerHUD : NetworkBehaviour
         if (playerNetId == 0)
             return "ВЕРТОЛЕТ";
 
-        PlayerHUD[] allUnits = FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude);
+        PlayerHUD[] allUnits = FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         foreach (var unit in allUnits)
         {
             if (unit != null && unit.netId == playerNetId)
@@ -764,7 +764,7 @@ public partial class PlayerHUD : NetworkBehaviour
 
     static PlayerHUD FindLocalHud()
     {
-        foreach (PlayerHUD hud in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        foreach (PlayerHUD hud in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             if (hud.isLocalPlayer)
                 return hud;
@@ -1151,7 +1151,7 @@ public partial class PlayerHUD : NetworkBehaviour
     void UpdateWorldMarkers()
     {
         Camera cam = GetComponent<PlayerController>().LocalCamera;
-        foreach (PlayerHUD player in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        foreach (PlayerHUD player in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             if (player != this && !worldMarkers.Exists(marker => marker.player == player))
                 worldMarkers.Add(CreateWorldMarker(player));

@@ -468,7 +468,7 @@ public partial class PlayerWeapon : NetworkBehaviour
     void ServerApplyHelicopterSplash(PlayerHUD shooterHud, Vector3 point, Vector3 normal)
     {
         float radius = Mathf.Max(0.5f, helicopterSplashRadius);
-        foreach (PlayerHUD unit in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        foreach (PlayerHUD unit in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             if (unit == shooterHud || unit.isDead) continue;
             Collider body = unit.GetComponent<Collider>();

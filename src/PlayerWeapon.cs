@@ -1043,7 +1043,7 @@ public partial class PlayerWeapon : NetworkBehaviour
     /// </summary>
     void ServerApplyRpgSplash(PlayerHUD shooterHud, Vector3 point, string weaponName)
     {
-        foreach (PlayerHUD hud in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude))
+        foreach (PlayerHUD hud in FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
         {
             Collider body = hud.GetComponent<Collider>();
             float distance = Vector3.Distance(point, body != null ? body.bounds.ClosestPoint(point) : hud.transform.position);

@@ -120,7 +120,7 @@ public class PracticeBotController : MonoBehaviour
     /// </summary>
     private PlayerHUD FindBestTarget()
     {
-        PlayerHUD[] players = FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude);
+        PlayerHUD[] players = FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         PlayerHUD best = null;
         float bestDistance = float.MaxValue;
         for (int i = 0; i < players.Length; i++)

@@ -15,7 +15,7 @@ public class HelicopterTests
         scene.Manager.warmupSeconds = warmup;
         scene.Manager.matchSeconds = 100f;
         scene.Host();
-        foreach (PracticeBotController bot in UnityEngine.Object.FindObjectsByType<PracticeBotController>(FindObjectsInactive.Exclude))
+        foreach (PracticeBotController bot in UnityEngine.Object.FindObjectsByType<PracticeBotController>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             bot.enabled = false;
         PlayerWeapon weapon = scene.LocalPlayer.GetComponent<PlayerWeapon>();
         weapon.helicopterFlightSeconds = 6f;
@@ -30,7 +30,7 @@ public class HelicopterTests
         return weapon;
     }
 
-    static PlayerHUD[] Units() => UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude);
+    static PlayerHUD[] Units() => UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
     static PlayerHUD[] Bots() => Units().Where(h => h.isPracticeBot).ToArray();
 

@@ -18,7 +18,7 @@ public class HudTests
         scene.Manager.matchSeconds = 50f;
         scene.Host();
         PlayerHUD local = scene.LocalPlayer.GetComponent<PlayerHUD>();
-        bot = UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude).Single(h => h.isPracticeBot);
+        bot = UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Single(h => h.isPracticeBot);
         bot.GetComponent<PracticeBotController>().enabled = false;
         Until(() => local.matchState == ArenaMatchState.InProgress, 2f);
         return local;
@@ -31,10 +31,10 @@ public class HudTests
         Assert.True(condition());
     }
 
-    static bool Shows(string text) => UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude)
+    static bool Shows(string text) => UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
         .Any(t => t.gameObject.activeInHierarchy && t.text != null && t.text.Contains(text));
 
-    static Image Widget(string name) => UnityEngine.Object.FindObjectsByType<Image>(FindObjectsInactive.Include).Single(i => i.name == name);
+    static Image Widget(string name) => UnityEngine.Object.FindObjectsByType<Image>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single(i => i.name == name);
 
     static bool Visible(string name) => Widget(name).gameObject.activeInHierarchy;
 

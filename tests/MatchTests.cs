@@ -23,7 +23,7 @@ public class MatchTests
 
     static PlayerHUD Local(ArenaScene scene) => scene.LocalPlayer.GetComponent<PlayerHUD>();
 
-    static PlayerHUD[] Bots() => UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude).Where(h => h.isPracticeBot).ToArray();
+    static PlayerHUD[] Bots() => UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(h => h.isPracticeBot).ToArray();
 
     static void Until(Func<bool> condition, float seconds)
     {
@@ -32,7 +32,7 @@ public class MatchTests
         Assert.True(condition());
     }
 
-    static bool Shows(string text) => UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude)
+    static bool Shows(string text) => UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude, FindObjectsSortMode.None)
         .Any(t => t.gameObject.activeInHierarchy && t.text != null && t.text.Contains(text));
 
     static int TeamScore(PlayerHUD hud, ArenaTeam team) => team == ArenaTeam.Attackers ? hud.attackerObjectiveScore : hud.defenderObjectiveScore;
@@ -53,7 +53,7 @@ public class MatchTests
         Assert.InRange(p.x, -30f, 30f);
         Assert.InRange(p.z, -30f, 30f);
         Assert.InRange(p.y, -0.1f, 1f);
-        Assert.NotEmpty(UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude));
+        Assert.NotEmpty(UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsInactive.Exclude, FindObjectsSortMode.None));
         Assert.True(player.transform.Find("CameraPivot").childCount > 0);
     }
 
@@ -239,7 +239,7 @@ public class MatchTests
     public void SpawnPose_PrefersValidSpawnPointsElseARandomFloorSpot()
     {
         ArenaScene scene = TestWorld.Fresh();
-        ImprovedSpawnPoint[] points = UnityEngine.Object.FindObjectsByType<ImprovedSpawnPoint>(FindObjectsInactive.Exclude);
+        ImprovedSpawnPoint[] points = UnityEngine.Object.FindObjectsByType<ImprovedSpawnPoint>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
         for (int i = 1; i < points.Length; i++)
             Block(points[i]);
 

@@ -19,7 +19,7 @@ public class WeaponTests
         scene.Manager.practiceBotCount = bots;
         scene.Manager.warmupSeconds = 0.1f;
         scene.Host();
-        foreach (PracticeBotController bot in UnityEngine.Object.FindObjectsByType<PracticeBotController>(FindObjectsInactive.Exclude))
+        foreach (PracticeBotController bot in UnityEngine.Object.FindObjectsByType<PracticeBotController>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             bot.enabled = false;
         Until(() => scene.Manager.IsMatchLive() && Units().All(h => !h.IsSpawnProtected()), 5f);
         scene.LocalPlayer.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
@@ -27,7 +27,7 @@ public class WeaponTests
         return scene;
     }
 
-    static PlayerHUD[] Units() => UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude);
+    static PlayerHUD[] Units() => UnityEngine.Object.FindObjectsByType<PlayerHUD>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
     static PlayerHUD[] Bots() => Units().Where(h => h.isPracticeBot).ToArray();
 
@@ -146,7 +146,7 @@ public class WeaponTests
         Press(KeyCode.Alpha3);
         UnityHost.Step();
         Assert.Equal(Slot.Rpg, weapon.CurrentWeaponSlot);
-        Assert.Contains(UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude), t => t.text == "РПГ-7");
+        Assert.Contains(UnityEngine.Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsInactive.Exclude, FindObjectsSortMode.None), t => t.text == "РПГ-7");
         Assert.Contains(weapon.audioSource.OneShots, c => c.name == "ProceduralDryFire");
         Transform rpgModel = scene.LocalPlayer.transform.Find("CameraPivot/Procedural_Viewmodels/RPG7_Viewmodel");
         Assert.True(rpgModel.gameObject.activeSelf);

@@ -45,7 +45,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => UnityHost.FindAll<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => UnityHost.FindAll<T>(inactive == FindObjectsInactive.Include);
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object => UnityHost.FindAll<T>(inactive == FindObjectsInactive.Include);
         public static T FindAnyObjectByType<T>() where T : Object => UnityHost.FindAll<T>(false).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => UnityHost.FindAll<T>(inactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindObjectOfType<T>() where T : Object => UnityHost.FindAll<T>(false).FirstOrDefault();
