@@ -305,6 +305,7 @@ public partial class PlayerWeapon : NetworkBehaviour
         serverHelicopterControlEndsAt = Time.time + duration;
         serverHelicopterAvailableAt = serverHelicopterControlEndsAt + cooldown;
         serverNextHelicopterFireAt = 0f;
+        serverHelicopterPosition = startPosition;
 
         TargetStartHelicopterControl(connectionToClient, startPosition, startRotation, duration, cooldown);
         RpcSetHelicopterVisualActive(startPosition, startRotation, true);
@@ -342,6 +343,7 @@ public partial class PlayerWeapon : NetworkBehaviour
     private void CmdSyncHelicopterPose(Vector3 position, Quaternion rotation)
     {
         if (Time.time > serverHelicopterControlEndsAt + 0.25f) return;
+        serverHelicopterPosition = position;
         RpcSyncHelicopterPose(position, rotation);
     }
 
@@ -359,6 +361,8 @@ public partial class PlayerWeapon : NetworkBehaviour
         GameNetworkManager gameManager = NetworkManager.singleton as GameNetworkManager;
         if (hud == null || hud.isDead || Time.time > serverHelicopterControlEndsAt || gameManager != null && !gameManager.IsMatchLive()) return;
         if (Time.time < serverNextHelicopterFireAt) return;
+        // The shot leaves the gunner's seat, a few metres from the last pose the server relayed.
+        if ((origin - serverHelicopterPosition).sqrMagnitude > 12f * 12f) return;
         serverNextHelicopterFireAt = Time.time + Mathf.Max(0.04f, helicopterFireInterval);
 
         Vector3 dir = forward.sqrMagnitude > 0.0001f ? forward.normalized : transform.forward;

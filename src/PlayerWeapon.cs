@@ -154,6 +154,7 @@ public partial class PlayerWeapon : NetworkBehaviour
     private float serverHelicopterAvailableAt;
     private float serverHelicopterControlEndsAt;
     private float serverNextHelicopterFireAt;
+    private Vector3 serverHelicopterPosition;
     private GameObject remoteHelicopterVisual;
     private Transform remoteHelicopterMainRotor;
     private Transform remoteHelicopterTailRotor;

@@ -208,6 +208,12 @@ public class HelicopterTests
         Fire();
         Assert.Equal(farBefore, outside.health);
         Assert.True(bots[0].health < nearBefore - near);
+
+        // A shot sent from far off the helicopter's relayed pose is refused by the server.
+        UnityHost.Frames(10);
+        nearBefore = bots[0].health;
+        weapon.FireHelicopter(bots[0].transform.position + Vector3.up * 3f, Vector3.down);
+        Assert.Equal(nearBefore, bots[0].health);
     }
 
     [Fact]
