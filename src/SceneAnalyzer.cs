@@ -150,10 +150,10 @@ public class SceneAnalyzer : MonoBehaviour
                 }
             }
             
-            // Renderer.materials creates material instances on the renderer when read.
-            if (r != null && r.materials.Length > 4)
+            // sharedMaterials is read, as Renderer.materials would create material instances on the renderer.
+            if (r != null && r.sharedMaterials.Length > 4)
             {
-                Debug.LogWarning($"Too many materials: {obj.name} ({r.materials.Length} materials)");
+                Debug.LogWarning($"Too many materials: {obj.name} ({r.sharedMaterials.Length} materials)");
                 overdrawObjects++;
             }
             

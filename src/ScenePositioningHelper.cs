@@ -12,7 +12,9 @@ public class ScenePositioningHelper : MonoBehaviour
         
         // Children are snapped in world space after parents moved, so each one ends up on the grid
         // no matter what its parent's offset is.
-        foreach (var obj in FindObjectsByType<GameObject>(FindObjectsSortMode.None))
+        GameObject[] objects = FindObjectsByType<GameObject>(FindObjectsSortMode.None);
+        System.Array.Sort(objects, (a, b) => Depth(a.transform).CompareTo(Depth(b.transform)));
+        foreach (var obj in objects)
         {
             if (obj.GetComponent<Terrain>() != null) continue; // Skip terrain
             
@@ -26,6 +28,13 @@ public class ScenePositioningHelper : MonoBehaviour
         }
         
         Debug.Log($"Aligned {aligned} objects to grid");
+    }
+
+    private static int Depth(Transform t)
+    {
+        int depth = 0;
+        for (; t.parent != null; t = t.parent) depth++;
+        return depth;
     }
     
     [ContextMenu("Fix All Y Positions")]
@@ -72,14 +81,13 @@ public class ScenePositioningHelper : MonoBehaviour
         foreach (var obj in FindObjectsByType<GameObject>(FindObjectsSortMode.None))
         {
             // Collected first, so layer group objects created during the loop are not regrouped.
-            if (obj.transform.parent == null)
+            if (obj.transform.parent == null && obj != gameObject)
             {
                 int layer = obj.layer;
                 
                 if (!layerGroups.ContainsKey(layer))
                 {
-                    // Groups are created under this object, which is itself a root object and so
-                    // may get moved into a group.
+                    // Groups are created under this object, which itself stays where it is.
                     GameObject groupObj = new GameObject($"Layer_{LayerMask.LayerToName(layer)}");
                     groupObj.transform.SetParent(parent);
                     layerGroups[layer] = groupObj.transform;

@@ -91,7 +91,8 @@ public class ToolsTests
         Step();
         GameObject heavy = Box("Statue_Heavy", new Vector3(5f, 1f, 5f), Vector3.one);
         heavy.GetComponent<MeshFilter>().sharedMesh = new Mesh { vertices = new Vector3[50001] };
-        heavy.GetComponent<Renderer>().sharedMaterials = new Material[5];
+        Material stone = new Material(Shader.Find("Standard"));
+        heavy.GetComponent<Renderer>().sharedMaterials = new[] { stone, stone, stone, stone, stone };
         GameObject physics = Box("Crate_Physics", new Vector3(-5f, 1f, 5f), Vector3.one);
         physics.AddComponent<Rigidbody>();
         new GameObject("Speaker").AddComponent<AudioSource>().enabled = false;
@@ -99,6 +100,7 @@ public class ToolsTests
         Assert.Contains("Warning: High poly mesh: Statue_Heavy (50001 vertices)", log);
         Assert.Contains("Warning: Too many materials: Statue_Heavy (5 materials)", log);
         Assert.Contains("Unused Audio Sources: 1", log);
+        Assert.Same(stone, heavy.GetComponent<Renderer>().sharedMaterial);
 
         log = Menu(scene.Setup, "Log Scene Graph", "Optimize Objects", "Analyze Scene");
         Assert.Contains("--Moving_Clouds (14 children)", log);
@@ -116,10 +118,17 @@ public class ToolsTests
         var marker = new GameObject("Marker");
         marker.transform.position = new Vector3(1.26f, 0.3f, -1.24f);
         marker.layer = 2;
+        // The child is found before its parent; it still ends on the grid after the parent snaps.
+        var part = new GameObject("Part");
+        var group = new GameObject("Group");
+        group.transform.position = new Vector3(0.2f, 0f, 0f);
+        part.transform.SetParent(group.transform);
+        part.transform.position = new Vector3(2.2f, 0f, 0f);
         Box("Zone", new Vector3(0f, 1f, 10f), Vector3.one).GetComponent<Collider>().isTrigger = true;
         string log = Menu(setup, "Align All Objects to Grid", "Fix All Y Positions", "Validate All Colliders",
             "Center Camera Height", "Debug: Show All Bounds", "Create Prefab Instances Folder", "Sort All Objects by Layer");
         Assert.Equal(new Vector3(1.5f, 0.5f, -1f), marker.transform.position);
+        Assert.Equal(2f, part.transform.position.x, 4);
         Assert.Equal(1f, player.transform.position.y);
         Assert.Contains("Warning: Zone trigger collider without kinematic rigidbody", log);
         Assert.Equal(1.7f, player.transform.Find("CameraPivot").localPosition.y);
