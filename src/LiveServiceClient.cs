@@ -121,7 +121,7 @@ public class LiveServiceClient : MonoBehaviour
             registerCode = code;
             if (string.IsNullOrEmpty(error) && code >= 200 && code < 300)
             {
-                response = JsonUtility.FromJson<AuthResponse>(body);
+                response = ParseAuthResponse(body);
             }
         });
 
@@ -139,7 +139,7 @@ public class LiveServiceClient : MonoBehaviour
             {
                 if (string.IsNullOrEmpty(error) && code >= 200 && code < 300)
                 {
-                    response = JsonUtility.FromJson<AuthResponse>(body);
+                    response = ParseAuthResponse(body);
                 }
             });
         }
@@ -162,6 +162,19 @@ public class LiveServiceClient : MonoBehaviour
         IsBusy = false;
     }
 
+    // A 2xx body that is not JSON, such as a portal page, gives no session.
+    private static AuthResponse ParseAuthResponse(string body)
+    {
+        try
+        {
+            return JsonUtility.FromJson<AuthResponse>(body);
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
+    }
+
     public IEnumerator RefreshProfileCoroutine(Action<bool> onDone = null)
     {
         if (string.IsNullOrEmpty(authToken))
@@ -179,7 +192,9 @@ public class LiveServiceClient : MonoBehaviour
                 return;
             }
 
-            Profile = JsonUtility.FromJson<LiveProfile>(body);
+            // A body that is not JSON, such as a portal page, leaves the current Profile untouched.
+            try { Profile = JsonUtility.FromJson<LiveProfile>(body); }
+            catch (ArgumentException) { return; }
             // Profile is replaced by whatever a 2xx body parses to, even when it lacks player
             // data; success then stays false.
             success = Profile != null && Profile.player != null;
@@ -213,7 +228,8 @@ public class LiveServiceClient : MonoBehaviour
                 return;
             }
 
-            Profile = JsonUtility.FromJson<LiveProfile>(body);
+            try { Profile = JsonUtility.FromJson<LiveProfile>(body); }
+            catch (ArgumentException) { return; }
             success = Profile != null && Profile.player != null;
         });
 

@@ -98,7 +98,7 @@ public class LiveServiceTests : IDisposable
     }
 
     [Fact]
-    public void UnreachableServerEndsUnavailable()
+    public void UnreachableServerOrAPortalPageEndsUnavailable()
     {
         LiveServiceClient client = Client("http://127.0.0.1:" + FreePort() + "/api/");
 
@@ -110,6 +110,24 @@ public class LiveServiceTests : IDisposable
         Assert.False(client.HasProfile);
         Assert.False(client.IsWeaponUnlocked(PlayerWeapon.WeaponSlot.AsVal));
         Assert.False(Submit(client, 100, 0, 1, 0));
+
+        // A portal answers 200 with a page: the session ends unavailable and a later one still runs.
+        using (var portal = new HttpListener())
+        {
+            string url = "http://127.0.0.1:" + FreePort() + "/";
+            portal.Prefixes.Add(url);
+            portal.Start();
+            portal.BeginGetContext(result =>
+            {
+                HttpListenerResponse page = portal.EndGetContext(result).Response;
+                page.OutputStream.Write(Encoding.UTF8.GetBytes("<html>Вход в сеть</html>"));
+                page.Close();
+            }, null);
+            Session(Client(url + "api"));
+        }
+        Assert.Equal("Профиль: сервер недоступен", client.StatusText);
+        Session(Client(server.BaseUrl));
+        Assert.True(client.HasProfile);
     }
 
     [Fact]
