@@ -66,7 +66,8 @@ public class WorldAtmosphere : MonoBehaviour
             return null;
         }
 
-        return UnityEngine.Object.FindAnyObjectByType<WorldAtmosphere>(FindObjectsInactive.Include);
+        WorldAtmosphere atmosphere = UnityEngine.Object.FindAnyObjectByType<WorldAtmosphere>(FindObjectsInactive.Include);
+        return atmosphere != null ? atmosphere : new GameObject("WorldAtmosphere").AddComponent<WorldAtmosphere>();
     }
 
     private void Start()
