@@ -51,7 +51,7 @@ public class ImprovedSpawnPoint : NetworkStartPosition
     private bool IsLayerInMask(int layer, LayerMask mask)
     {
         // Bit test of the layer in the mask; layers are 0 to 31.
-        return (mask.value & (1 << layer)) > 0;
+        return (mask.value & (1 << layer)) != 0;
     }
 
     /// <summary>

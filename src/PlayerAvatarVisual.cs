@@ -19,6 +19,7 @@ public class PlayerAvatarVisual : MonoBehaviour
     private Renderer[] avatarRenderers;
     private NetworkIdentity identity;
     private CharacterController characterController;
+    private readonly System.Collections.Generic.List<Material> runtimeMaterials = new System.Collections.Generic.List<Material>();
 
     /// <summary>
     /// The avatar is built here so avatarRenderers exists early. isLocalPlayer may not be set yet,
@@ -50,6 +51,15 @@ public class PlayerAvatarVisual : MonoBehaviour
         }
 
         RefreshVisibility();
+    }
+
+    private void OnDestroy()
+    {
+        // The fallback avatar's materials go with the player.
+        foreach (Material material in runtimeMaterials)
+        {
+            Destroy(material);
+        }
     }
 
     private void EnsureAvatar()
@@ -108,6 +118,7 @@ public class PlayerAvatarVisual : MonoBehaviour
 
         Material material = new Material(shader);
         material.name = name;
+        runtimeMaterials.Add(material);
         if (material.HasProperty("_Color"))
         {
             material.SetColor("_Color", color);

@@ -33,8 +33,8 @@ public class SimpleHUD : MonoBehaviour
         {
             kcpTransport.Port = port;
         }
-        // Start buttons appear only when neither a client nor a server is running.
-        if ((!NetworkClient.isConnected && !NetworkServer.active))
+        // Start buttons appear only when neither a client (connected or connecting) nor a server is running.
+        if ((!NetworkClient.active && !NetworkServer.active))
         {
             if ((GUILayout.Button("Хост (сервер + клиент)", Array.Empty<GUILayoutOption>())))
             {

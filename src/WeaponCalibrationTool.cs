@@ -41,6 +41,15 @@ public class WeaponCalibrationTool : MonoBehaviour
         }
     }
 
+    private void OnEnable()
+    {
+        // A panel left open while the object was disabled is calibrating again.
+        if (showUI)
+        {
+            IsCalibrating = true;
+        }
+    }
+
     private void OnDisable()
     {
         // Clears the static flag if the object is disabled while the panel is open, so other
