@@ -5,15 +5,6 @@ using Xunit;
 
 public class ControllerTests
 {
-    static ArenaScene Hosted(bool world = false)
-    {
-        ArenaScene scene = TestWorld.Fresh(world);
-        LiveServiceClient.EnsureInstance().SetApiBaseUrl("http://127.0.0.1:9");
-        scene.Manager.practiceBotCount = 0;
-        scene.Host();
-        return scene;
-    }
-
     // Puts the local player on open floor facing +z and lets it settle on the ground.
     static PlayerController Place(ArenaScene scene)
     {
@@ -39,7 +30,7 @@ public class ControllerTests
     [Fact]
     public void J03_KeysMoveTheBodyMouseTurnsTheViewAndStatesFollow()
     {
-        PlayerController pc = Place(Hosted());
+        PlayerController pc = Place(TestWorld.Hosted());
         Assert.True(pc.IsGrounded);
         Assert.False(pc.IsMoving());
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
@@ -99,7 +90,7 @@ public class ControllerTests
     [Fact]
     public void J15_EscapeMenuStopsInputAndSavesSettings()
     {
-        ArenaScene scene = Hosted(true);
+        ArenaScene scene = TestWorld.Hosted(true);
         string prefs = PlayerPrefs.FilePath;
         PlayerController pc = Place(scene);
         PlayerWeapon weapon = pc.GetComponent<PlayerWeapon>();
@@ -171,7 +162,7 @@ public class ControllerTests
     [Fact]
     public void LandingImpactIsReportedOnceAndGrowsWithTheFall()
     {
-        PlayerController pc = Place(Hosted());
+        PlayerController pc = Place(TestWorld.Hosted());
         pc.GetComponent<PlayerWeapon>().enabled = false;
         pc.ConsumeLandingImpact01();
         UnityHost.Press(KeyCode.Space);
@@ -189,7 +180,7 @@ public class ControllerTests
     [Fact]
     public void InputIsIgnoredWhileCalibratingWhileDeadAndForOtherPlayers()
     {
-        ArenaScene scene = Hosted();
+        ArenaScene scene = TestWorld.Hosted();
         PlayerController pc = Place(scene);
         GameObject other = Object.Instantiate(scene.PlayerPrefab, new Vector3(8f, 0.05f, 0f), Quaternion.identity);
         NetworkServer.Spawn(other);

@@ -16,9 +16,12 @@ public static class TestWorld
         return ArenaScene.Build(world);
     }
 
+    // Hosts with no bots and the live service pointed at a closed port.
     public static ArenaScene Hosted(bool world = false)
     {
         ArenaScene scene = Fresh(world);
+        LiveServiceClient.EnsureInstance().SetApiBaseUrl("http://127.0.0.1:9");
+        scene.Manager.practiceBotCount = 0;
         scene.Host();
         return scene;
     }

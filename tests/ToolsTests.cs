@@ -12,10 +12,7 @@ public class ToolsTests
 {
     static GameObject LocalPlayer(bool world = false)
     {
-        ArenaScene scene = TestWorld.Fresh(world);
-        LiveServiceClient.EnsureInstance().SetApiBaseUrl("http://127.0.0.1:9");
-        scene.Manager.practiceBotCount = 0;
-        scene.Host();
+        ArenaScene scene = TestWorld.Hosted(world);
         Frames(30);
         return scene.LocalPlayer;
     }
