@@ -28,7 +28,7 @@ public class ControllerTests
     }
 
     [Fact]
-    public void J03_KeysMoveTheBodyMouseTurnsTheViewAndStatesFollow()
+    public void KeysMoveTheBodyMouseTurnsTheViewAndStatesFollow()
     {
         PlayerController pc = Place(TestWorld.Hosted());
         Assert.True(pc.IsGrounded);
@@ -88,7 +88,7 @@ public class ControllerTests
     }
 
     [Fact]
-    public void J15_EscapeMenuStopsInputAndSavesSettings()
+    public void EscapeMenuStopsInputAndSavesSettings()
     {
         ArenaScene scene = TestWorld.Hosted(true);
         string prefs = PlayerPrefs.FilePath;
@@ -113,7 +113,7 @@ public class ControllerTests
             UnityHost.Step();
             Assert.Equal(6f, ShooterSettings.Sensitivity);
             Assert.Equal(0.3f, AudioListener.volume, 3);
-            Assert.Equal((ArenaGameMode)2, ShooterSettings.PreferredMode);
+            Assert.Equal(ArenaGameMode.QuickMatch, ShooterSettings.PreferredMode);
             Assert.Contains("Режим: Быстрый матч", UnityHost.Labels);
 
             int ammo = weapon.AmmoInMag;

@@ -65,7 +65,7 @@ public class HelicopterTests
     }
 
     [Fact]
-    public void J09_FlightIsGrantedShootsSplashEndsIntoCooldownAndARecallIsRefused()
+    public void FlightIsGrantedShootsSplashEndsIntoCooldownAndARecallIsRefused()
     {
         ArenaScene scene = TestWorld.Fresh();
         PlayerWeapon weapon = Live(scene, 1);

@@ -41,7 +41,7 @@ public class HudTests
     static float Alpha(string name) => Widget(name).color.a;
 
     [Fact]
-    public void J10_DeathPanelCountdownRespawnWithProtectionAndKillCredit()
+    public void DeathPanelCountdownRespawnWithProtectionAndKillCredit()
     {
         PlayerHUD local = Live(out PlayerHUD bot);
         local.transform.rotation = Quaternion.identity;
@@ -82,7 +82,7 @@ public class HudTests
     }
 
     [Fact]
-    public void J11_HudShowsHealthAmmoWeaponCrosshairMatchAndHitMarker()
+    public void HudShowsHealthAmmoWeaponCrosshairMatchAndHitMarker()
     {
         PlayerHUD local = Live(out PlayerHUD bot);
         PlayerWeapon weapon = local.GetComponent<PlayerWeapon>();

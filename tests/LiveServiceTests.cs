@@ -28,7 +28,7 @@ public class LiveServiceTests : IDisposable
     }
 
     [Fact]
-    public void J19_GuestRegistersAndEnoughKillsUnlockAsVal()
+    public void GuestRegistersAndEnoughKillsUnlockAsVal()
     {
         LiveServiceClient client = Client(server.BaseUrl);
         Assert.Equal("AS VAL: профиль не загружен", client.GetAsValProgressText());

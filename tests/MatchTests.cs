@@ -44,7 +44,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J02_HostingSpawnsLocalPlayerInsideFloorWithHudAndViewmodels()
+    public void HostingSpawnsLocalPlayerInsideFloorWithHudAndViewmodels()
     {
         ArenaScene scene = Arena(ArenaGameMode.FreeForAll, 0);
         GameObject player = scene.LocalPlayer;
@@ -58,7 +58,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J12_MatchGoesWarmupLiveFinishedThenNewMatchResetsPlayers()
+    public void MatchGoesWarmupLiveFinishedThenNewMatchResetsPlayers()
     {
         ArenaScene scene = Arena(ArenaGameMode.FreeForAll, 1, m => m.scoreLimit = 1);
         PlayerHUD local = Local(scene);
@@ -90,7 +90,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J13_AssaultDefenseTerminalCallsHelicopterThatStrikesAndIsReprogrammed()
+    public void AssaultDefenseTerminalCallsHelicopterThatStrikesAndIsReprogrammed()
     {
         ArenaScene scene = Arena(ArenaGameMode.AssaultDefense, 1, m =>
         {
@@ -134,7 +134,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J14_PracticeBotsSpawnAndShootTheNearestHuman()
+    public void PracticeBotsSpawnAndShootTheNearestHuman()
     {
         UnityEngine.Random.InitState(7);
         ArenaScene scene = Arena(ArenaGameMode.FreeForAll, 2);
@@ -156,7 +156,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J14_ABotWalksToTheFreeTerminalAndCallsTheHelicopterForItsTeam()
+    public void ABotWalksToTheFreeTerminalAndCallsTheHelicopterForItsTeam()
     {
         ArenaScene scene = Arena(ArenaGameMode.AssaultDefense, 1, m => m.objectiveTerminalHackSeconds = 1f);
         PlayerHUD local = Local(scene);

@@ -6,7 +6,7 @@ using Xunit;
 public class NetworkPanelTests
 {
     [Fact]
-    public void J01_PanelFieldsReachTheTransportAndItsButtonsStartAndStopHosting()
+    public void PanelFieldsReachTheTransportAndItsButtonsStartAndStopHosting()
     {
         ArenaScene scene = TestWorld.Fresh();
         KcpTransport transport = scene.Manager.GetComponent<KcpTransport>();

@@ -44,7 +44,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J20_QuickStartRunsTheFiveStepsAndSummaryPrints()
+    public void QuickStartRunsTheFiveStepsAndSummaryPrints()
     {
         ArenaScene scene = TestWorld.Fresh(true);
         Step();
@@ -62,7 +62,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J21_OrganizerSortsFoldersRaisesSpawnsReportsBounds()
+    public void OrganizerSortsFoldersRaisesSpawnsReportsBounds()
     {
         ArenaScene scene = TestWorld.Fresh(true);
         new GameObject("Sun").AddComponent<Light>();
@@ -82,7 +82,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J22_AnalyzerCountsLogsGraphFlagsStaticFindsIssues()
+    public void AnalyzerCountsLogsGraphFlagsStaticFindsIssues()
     {
         ArenaScene scene = TestWorld.Fresh(true);
         Step();
@@ -107,7 +107,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J23_PositioningHelperSnapsFixesSortsAndValidates()
+    public void PositioningHelperSnapsFixesSortsAndValidates()
     {
         GameObject player = LocalPlayer(true);
         GameObject setup = GameObject.Find("_GameSetup");
@@ -137,7 +137,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J24_FloorUtilityReadsBoundsClampsAndRemovesLegacy()
+    public void FloorUtilityReadsBoundsClampsAndRemovesLegacy()
     {
         TestWorld.Fresh();
         Assert.True(TryGetFloorBounds(out Bounds bounds));
@@ -197,7 +197,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J25_SettingsAreSavedAndApplyTheVolume()
+    public void SettingsAreSavedAndApplyTheVolume()
     {
         TestWorld.Fresh();
         ShooterSettings.Sensitivity = 4.5f;
@@ -225,7 +225,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J26_ConfigManagerGivesNewPresetPerType()
+    public void ConfigManagerGivesNewPresetPerType()
     {
         WeaponConfig rifle = WeaponConfigManager.GetConfigForType(Kind.AssaultRifle);
         Assert.Equal((8f, 25, 30), (rifle.fireRate, rifle.damagePerShot, rifle.magazineSize));
@@ -236,7 +236,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J27_AimingSelectsTheAimPoseAndIronsightOffset()
+    public void AimingSelectsTheAimPoseAndIronsightOffset()
     {
         WeaponStateMachine states = LocalPlayer().GetComponent<WeaponStateMachine>();
         Assert.Equal(State.Idle, states.CurrentState);
@@ -269,7 +269,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J28_HudShowsAmmoOrGrappleTextAndEasesGap()
+    public void HudShowsAmmoOrGrappleTextAndEasesGap()
     {
         GameObject player = LocalPlayer();
         var hud = player.GetComponent<CoDBetterHUD>();
@@ -311,7 +311,7 @@ public class ToolsTests
     }
 
     [Fact]
-    public void J29_SpawnPoseSkipsBlockedSpawnPoints()
+    public void SpawnPoseSkipsBlockedSpawnPoints()
     {
         ArenaScene scene = TestWorld.Fresh();
         var points = UnityEngine.Object.FindObjectsByType<ImprovedSpawnPoint>(FindObjectsSortMode.None);

@@ -69,7 +69,7 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J04_HeldFireHitsAPlayerThroughTheServerUntilItDies()
+    public void HeldFireHitsAPlayerThroughTheServerUntilItDies()
     {
         ArenaScene scene = Live(1);
         PlayerWeapon weapon = Weapon(scene);
@@ -95,7 +95,7 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J05_MagazineEmptiesAtFireRateReloadRefillsDryFireAndReserveRegenerates()
+    public void MagazineEmptiesAtFireRateReloadRefillsDryFireAndReserveRegenerates()
     {
         ArenaScene scene = Live(0);
         PlayerWeapon weapon = Weapon(scene);
@@ -139,7 +139,7 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J06_NumberKeysSwitchTheTeamLoadoutAndTheHudShowsTheWeapon()
+    public void NumberKeysSwitchTheTeamLoadoutAndTheHudShowsTheWeapon()
     {
         ArenaScene scene = Live(0);
         PlayerWeapon weapon = Weapon(scene);
@@ -166,7 +166,7 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J07_RpgSplashHurtsPlayersNearTheImpactByDistanceAndTheShooter()
+    public void RpgSplashHurtsPlayersNearTheImpactByDistanceAndTheShooter()
     {
         ArenaScene scene = Live(3);
         PlayerHUD me = scene.LocalPlayer.GetComponent<PlayerHUD>();
@@ -188,7 +188,7 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J08_GrapplePullsThePlayerOverTheWallEndsByItselfAndDeathReleasesIt()
+    public void GrapplePullsThePlayerOverTheWallEndsByItselfAndDeathReleasesIt()
     {
         ArenaScene scene = Live(0);
         PlayerWeapon weapon = Weapon(scene);
@@ -224,7 +224,7 @@ public class WeaponTests
     }
 
     [Fact]
-    public void J30_SlotNamesHotkeysAndAsValUnlockText()
+    public void SlotNamesHotkeysAndAsValUnlockText()
     {
         Assert.Equal("M4A1 Sopmod", PlayerWeapon.GetDisplayNameForSlot(Slot.Sv98));
         Assert.Equal("КОШКА", PlayerWeapon.GetDisplayNameForSlot(Slot.GrapplingGun));

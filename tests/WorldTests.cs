@@ -25,7 +25,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void J16_WorldBuildsFogCloudsAudioFlybysAndDrivesTheTank()
+    public void WorldBuildsFogCloudsAudioFlybysAndDrivesTheTank()
     {
         ArenaScene scene = TestWorld.Fresh(true);
         UnityHost.Step(0.1f);
@@ -61,7 +61,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void J17_FootstepsPlayTheSurfaceSetAtTheWalkSprintAndCrouchInterval()
+    public void FootstepsPlayTheSurfaceSetAtTheWalkSprintAndCrouchInterval()
     {
         ArenaScene scene = Hosted();
         GameObject player = scene.LocalPlayer;
@@ -107,7 +107,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void J18_F2OpensCalibrationWhoseSlidersResetAndCloseWork()
+    public void F2OpensCalibrationWhoseSlidersResetAndCloseWork()
     {
         ArenaScene scene = Hosted();
         PlayerWeapon weapon = scene.LocalPlayer.GetComponent<PlayerWeapon>();
