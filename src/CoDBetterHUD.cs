@@ -59,8 +59,8 @@ public class CoDBetterHUD : MonoBehaviour
     private void UpdateCrosshairGap()
     {
         // Обновляем размер промежутка на основе разброса
-        float spreaData = weapon.GetCrosshairGap() / maxCrosshairGap;
-        crosshairGapTarget = Mathf.Lerp(minCrosshairGap, maxCrosshairGap, spreaData);
+        float spreadRatio = weapon.GetCrosshairGap() / maxCrosshairGap;
+        crosshairGapTarget = Mathf.Lerp(minCrosshairGap, maxCrosshairGap, spreadRatio);
 
         // Плавно меняем
         float speed = crosshairGapTarget > crosshairGapCurrent ? 
@@ -111,10 +111,7 @@ public class CoDBetterHUD : MonoBehaviour
             return "КОШКА";
         }
 
-        string magText = weapon.AmmoInMag.ToString();
-        string reserveText = weapon.ReserveAmmoText;
-
-        return $"{magText}/{reserveText}";
+        return $"{weapon.AmmoInMag}/{weapon.ReserveAmmoText}";
     }
 
     public Vector2 GetCrosshairPosition()

@@ -104,8 +104,8 @@ public partial class PlayerHUD : NetworkBehaviour
         // before names sync.
         string attacker = string.IsNullOrWhiteSpace(attackerLabel) ? "\u0418" + attackerId : attackerLabel;
         string victim = string.IsNullOrWhiteSpace(victimLabel) ? "\u0418" + victimId : victimLabel;
-        string weapon = string.IsNullOrWhiteSpace(weaponName) ? "\u041E\u0413\u041E\u041D\u042C" : weaponName;
-        string entry = headshot ? attacker + "  [ХЕД]  " + victim + "  |  " + weapon : attacker + "  >  " + victim + "  |  " + weapon;
+        string weaponLabel = string.IsNullOrWhiteSpace(weaponName) ? "\u041E\u0413\u041E\u041D\u042C" : weaponName;
+        string entry = headshot ? attacker + "  [ХЕД]  " + victim + "  |  " + weaponLabel : attacker + "  >  " + victim + "  |  " + weaponLabel;
         receiver.AddKillFeedEntry(entry);
     }
 }

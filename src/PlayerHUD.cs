@@ -304,8 +304,8 @@ public partial class PlayerHUD : NetworkBehaviour
     public bool TakeDamage(int damage, uint attackerNetId)
     {
         // Without a known origin, the damage indicator points at a spot 4 units behind the player.
-        Vector3 fallbackDirection = transform.position - transform.forward * 4f;
-        return TakeDamage(damage, attackerNetId, fallbackDirection, false);
+        Vector3 fallbackOrigin = transform.position - transform.forward * 4f;
+        return TakeDamage(damage, attackerNetId, fallbackOrigin, false);
     }
 
     [Server]
@@ -1599,9 +1599,9 @@ public partial class PlayerHUD : NetworkBehaviour
     {
         objectiveHelicopterVisual = new GameObject("ObjectiveHelicopter");
         Transform root = objectiveHelicopterVisual.transform;
-        Color body = new Color(0.4f, 0.42f, 0.4f, 1f);
-        CreateObjectivePart("Body", PrimitiveType.Capsule, root, Vector3.zero, new Vector3(2.2f, 2.2f, 2.2f), body).localRotation = Quaternion.Euler(90f, 0f, 0f);
-        CreateObjectivePart("TailBoom", PrimitiveType.Cube, root, new Vector3(0f, 0.3f, -4f), new Vector3(0.4f, 0.4f, 4f), body);
+        Color bodyColor = new Color(0.4f, 0.42f, 0.4f, 1f);
+        CreateObjectivePart("Body", PrimitiveType.Capsule, root, Vector3.zero, new Vector3(2.2f, 2.2f, 2.2f), bodyColor).localRotation = Quaternion.Euler(90f, 0f, 0f);
+        CreateObjectivePart("TailBoom", PrimitiveType.Cube, root, new Vector3(0f, 0.3f, -4f), new Vector3(0.4f, 0.4f, 4f), bodyColor);
         objectiveHelicopterMainRotor = CreateObjectivePart("MainRotor", PrimitiveType.Cube, root, new Vector3(0f, 1.5f, 0f), new Vector3(12f, 0.08f, 0.4f), Color.black);
         objectiveHelicopterTailRotor = CreateObjectivePart("TailRotor", PrimitiveType.Cube, root, new Vector3(0.3f, 0.6f, -6f), new Vector3(0.06f, 2f, 0.3f), Color.black);
         objectiveVisualOwnerTeam = ArenaTeam.None;
