@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// Immediate driving path on the bridge.
+/// Drives this object along a route across the bridge.
 /// </summary>
 public class BridgeTankMover : MonoBehaviour
 {
@@ -255,17 +255,17 @@ public class BridgeTankMover : MonoBehaviour
 
         // Bounds start from the first renderer or collider found rather than the object's pivot,
         // so the pivot isn't pulled into the box; false means none was found.
-        bool first = false;
+        bool found = false;
         Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
         for (int i = 0; i < renderers.Length; i++)
         {
             Renderer renderer = renderers[i];
             if (renderer == null) continue;
 
-            if (!first)
+            if (!found)
             {
                 bounds = renderer.bounds;
-                first = true;
+                found = true;
             }
             else bounds.Encapsulate(renderer.bounds);
         }
@@ -276,14 +276,14 @@ public class BridgeTankMover : MonoBehaviour
             Collider collider = colliders[i];
             if (collider == null) continue;
 
-            if (!first)
+            if (!found)
             {
                 bounds = collider.bounds;
-                first = true;
+                found = true;
             }
             else bounds.Encapsulate(collider.bounds);
         }
 
-        return first;
+        return found;
     }
 }

@@ -143,8 +143,7 @@ public class HelicopterSpawner : MonoBehaviour
         passStartedAt = Time.time;
         passActive = true;
 
-        GameObject root = new GameObject("MI24_Formation_Pass");
-        formationRoot = root.transform;
+        formationRoot = new GameObject("MI24_Formation_Pass").transform;
         formationRoot.SetParent(transform, false);
         formationRoot.position = currentStart;
         formationRoot.rotation = Quaternion.LookRotation(routeVector.normalized, Vector3.up);
@@ -351,18 +350,18 @@ public class HelicopterSpawner : MonoBehaviour
         for (int i = 0; i < data.Length; i++)
         {
             // Each term is a sine at a fixed frequency in Hz of phase time; the exponent 0.18
-            // flattens guideA toward a square-like pop.
+            // flattens popWave toward a square-like pop.
             float blade = Mathf.Sin(audioPhase * Mathf.PI * 2f * 18f);
-            float guideA = Mathf.Sin(audioPhase * Mathf.PI * 2f * 12.5f);
-            float isolatedPop = Mathf.Sign(guideA) * Mathf.Pow(Mathf.Abs(guideA), 0.18f);
+            float popWave = Mathf.Sin(audioPhase * Mathf.PI * 2f * 12.5f);
+            float isolatedPop = Mathf.Sign(popWave) * Mathf.Pow(Mathf.Abs(popWave), 0.18f);
             float turbineHiss = Mathf.Sin(audioPhase * Mathf.PI * 2f * 67f);
             float enginePurr = Mathf.Sin(audioPhase * Mathf.PI * 2f * 4.2f);
             // Weights sum to 0.88, scaled by 0.58 the peak stays near 0.51, inside the -1..1
             // range.
             data[i] = (blade * 0.38f + isolatedPop * 0.35f + turbineHiss * 0.07f + enginePurr * 0.08f) * 0.58f;
             audioPhase += 1f / AudioSampleRate;
-            // Phase wraps every second; all frequencies used give whole cycles only for 18 and 67,
-            // so others have a small step at the wrap.
+            // Phase wraps every second; only 18 Hz and 67 Hz complete whole cycles in it, so
+            // 12.5 Hz and 4.2 Hz have a small step at the wrap.
             if (audioPhase > 1f)
                 audioPhase -= 1f;
         }
@@ -373,14 +372,14 @@ public class HelicopterSpawner : MonoBehaviour
         // Scans inactive objects too, and destroys any object whose name contains one of these
         // substrings, case-insensitively.
         Transform[] transforms = Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        foreach (Transform transform in transforms)
+        foreach (Transform candidate in transforms)
         {
-            if (transform == null)
+            if (candidate == null)
                 continue;
 
-            string name = transform.name.ToLowerInvariant();
-            if (name.Contains("flyingsaucer") || name.Contains("saucer") || name.Contains("ufo"))
-                Destroy(transform.gameObject);
+            string lowerName = candidate.name.ToLowerInvariant();
+            if (lowerName.Contains("flyingsaucer") || lowerName.Contains("saucer") || lowerName.Contains("ufo"))
+                Destroy(candidate.gameObject);
         }
     }
 }

@@ -172,11 +172,10 @@ public class PracticeBotController : MonoBehaviour
         if (desiredDirection.sqrMagnitude > 0.0001f && HasObstacleAhead(desiredDirection))
         {
             desiredDirection = Vector3.Cross(Vector3.up, desiredDirection).normalized * strafeSign;
-            ChangeStrafeSoon();
+            RerollStrafe();
         }
 
-        float movementSpeed = moveSpeed;
-        Vector3 desiredVelocity = desiredDirection * movementSpeed;
+        Vector3 desiredVelocity = desiredDirection * moveSpeed;
         // Strafing is added only while the bot is already moving, so a bot standing in its
         // preferred band stays still instead of circling.
         if (target != null && desiredDirection.sqrMagnitude > 0.0001f)
@@ -203,7 +202,7 @@ public class PracticeBotController : MonoBehaviour
         RotateTowardInterest(dt);
         if (Time.time >= nextStrafeChangeAt)
         {
-            ChangeStrafeSoon();
+            RerollStrafe();
         }
     }
 
@@ -216,13 +215,13 @@ public class PracticeBotController : MonoBehaviour
     {
         if (TryGetObjectiveMoveTarget(out Vector3 objectivePoint))
         {
-            Vector3 objectiveToPoint = objectivePoint - transform.position;
-            objectiveToPoint.y = 0f;
+            Vector3 toObjective = objectivePoint - transform.position;
+            toObjective.y = 0f;
             // The bot stops at 65% of the use distance (minimum 0.75), safely inside the radius
             // that UpdateObjectiveUse checks.
-            if (objectiveToPoint.magnitude > Mathf.Max(0.75f, hud.objectiveTerminalUseDistance * 0.65f))
+            if (toObjective.magnitude > Mathf.Max(0.75f, hud.objectiveTerminalUseDistance * 0.65f))
             {
-                return objectiveToPoint.normalized;
+                return toObjective.normalized;
             }
         }
 
@@ -384,8 +383,8 @@ public class PracticeBotController : MonoBehaviour
         }
 
         burstShotsRemaining--;
-        // Shot spacing is jittered ±; with the 0.28 default the gap ranges from about 0.24 to 0.35
-        // s.
+        // Shot spacing is jittered by -15% to +25%; with the 0.28 default the gap ranges from about
+        // 0.24 to 0.35 s.
         nextShotAt = Time.time + Mathf.Max(0.05f, fireInterval) * UnityEngine.Random.Range(0.85f, 1.25f);
         if (burstShotsRemaining <= 0)
         {
@@ -538,7 +537,7 @@ public class PracticeBotController : MonoBehaviour
         return false;
     }
 
-    private void ChangeStrafeSoon()
+    private void RerollStrafe()
     {
         strafeSign = UnityEngine.Random.value < 0.5f ? -1 : 1;
         nextStrafeChangeAt = Time.time + UnityEngine.Random.Range(0.9f, 1.8f);

@@ -142,10 +142,10 @@ public class WorldAtmosphere : MonoBehaviour
                 continue;
             }
 
-            string name = candidate.name.ToLowerInvariant();
+            string lowerName = candidate.name.ToLowerInvariant();
             // These names match what BuildMountains creates ("Distant_Mountains_Backdrop" and
             // "Mountains_*"), compared in lower case.
-            if (name.Contains("distant_mountains") || name.StartsWith("mountains_"))
+            if (lowerName.Contains("distant_mountains") || lowerName.StartsWith("mountains_"))
             {
                 // Destroy is deferred to the end of the frame; in edit mode only DestroyImmediate
                 // is allowed.
@@ -198,8 +198,7 @@ public class WorldAtmosphere : MonoBehaviour
 
     private void BuildMountains()
     {
-        GameObject root = new GameObject("Distant_Mountains_Backdrop");
-        mountainRoot = root.transform;
+        mountainRoot = new GameObject("Distant_Mountains_Backdrop").transform;
         mountainRoot.SetParent(transform, false);
 
         mountainFarMaterial = CreateOpaqueMaterial("Atmosphere_MountainFar", new Color(0.13f, 0.17f, 0.18f, 1f));
@@ -301,8 +300,7 @@ public class WorldAtmosphere : MonoBehaviour
 
     private void BuildClouds()
     {
-        GameObject root = new GameObject("Moving_Clouds");
-        cloudRoot = root.transform;
+        cloudRoot = new GameObject("Moving_Clouds").transform;
         cloudRoot.SetParent(transform, false);
 
         cloudTexture = CreateCloudTexture();
@@ -326,7 +324,7 @@ public class WorldAtmosphere : MonoBehaviour
 
         // The spawn margin is smaller than the wrap margin in UpdateClouds, so every cloud starts
         // inside the wrap box and does not jump on its first frame.
-        float wrapMargin = Mathf.Max(115f, Mathf.Max(mapBounds.extents.x, mapBounds.extents.z) * 0.55f);
+        float spawnMargin = Mathf.Max(115f, Mathf.Max(mapBounds.extents.x, mapBounds.extents.z) * 0.55f);
         // The count is clamped to 4..32 whatever the inspector says.
         int count = Mathf.Clamp(cloudCount, 4, 32);
         for (int i = 0; i < count; i++)
@@ -345,9 +343,9 @@ public class WorldAtmosphere : MonoBehaviour
             float width = UnityEngine.Random.Range(cloudSizeRange.x, cloudSizeRange.y);
             float depth = width * UnityEngine.Random.Range(0.34f, 0.62f);
             Vector3 position = new Vector3(
-                UnityEngine.Random.Range(mapBounds.min.x - wrapMargin, mapBounds.max.x + wrapMargin),
+                UnityEngine.Random.Range(mapBounds.min.x - spawnMargin, mapBounds.max.x + spawnMargin),
                 mapBounds.max.y + UnityEngine.Random.Range(cloudAltitudeRange.x, cloudAltitudeRange.y),
-                UnityEngine.Random.Range(mapBounds.min.z - wrapMargin, mapBounds.max.z + wrapMargin));
+                UnityEngine.Random.Range(mapBounds.min.z - spawnMargin, mapBounds.max.z + spawnMargin));
 
             cloudObject.transform.position = position;
             cloudObject.transform.rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
@@ -608,9 +606,9 @@ public class WorldAtmosphere : MonoBehaviour
 
             // These two sines run at 34 Hz and 7 Hz and are added straight in, at most about ±0.08
             // with the noise term.
-            double slowSwell = Math.Sin(rumblePhase * Math.PI * 2 * 34.0) * 0.055;
+            double hum = Math.Sin(rumblePhase * Math.PI * 2 * 34.0) * 0.055;
             double texture = Math.Sin(rumblePhase * Math.PI * 2 * 7.0) * 0.025;
-            data[i] = (float)(rumbleFilter * 0.22f + slowSwell + texture);
+            data[i] = (float)(rumbleFilter * 0.22f + hum + texture);
             rumblePhase += 1.0 / AudioSampleRate;
         }
     }
