@@ -7,8 +7,8 @@ using UnityEngine;
 public class GameSetupWizard : MonoBehaviour
 {
     /// <summary>
-    /// Each step adds a new helper component to this object, so running it repeatedly piles up
-    /// duplicates.
+    /// Steps 1, 2 and 5 each add a new helper component to this object, so running them repeatedly
+    /// piles up duplicates.
     /// </summary>
     [ContextMenu("STEP 1: Organize Scene")]
     public void OrganizeScene()
@@ -58,8 +58,7 @@ public class GameSetupWizard : MonoBehaviour
     }
 
     /// <summary>
-    /// Runs all five steps in order, so the floor check sees the material step's result and
-    /// analysis runs on the organized scene.
+    /// Runs all five steps in order, so analysis runs on the organized scene.
     /// </summary>
     [ContextMenu("Quick Start Setup")]
     public void QuickStart()

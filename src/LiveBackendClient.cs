@@ -3,8 +3,8 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 /// <summary>
-/// Unity serializes only the public fields of [Serializable] classes, so renaming any field in
-/// these types changes the key it is stored under.
+/// JsonUtility maps the public fields of these [Serializable] classes to JSON keys by name, so
+/// renaming any field in these types changes the key it is stored under.
 /// </summary>
 [Serializable]
 public class LiveSession

@@ -83,7 +83,7 @@ public class PlayerAvatarVisual : MonoBehaviour
         // Rotation is set before fitting because the bounds used for scaling are world-space and
         // depend on it.
         avatarInstance.transform.localRotation = Quaternion.Euler(avatarLocalEuler);
-        StripAvatarPhysics();
+        StripAvatarComponents();
         FitAvatarToController();
         // Cached once, including inactive children. Renderers added later are never toggled by
         // RefreshVisibility.
@@ -151,7 +151,7 @@ public class PlayerAvatarVisual : MonoBehaviour
         }
     }
 
-    private void StripAvatarPhysics()
+    private void StripAvatarComponents()
     {
         foreach (MonoBehaviour behaviour in avatarInstance.GetComponentsInChildren<MonoBehaviour>(true))
         {

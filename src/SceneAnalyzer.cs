@@ -142,10 +142,10 @@ public class SceneAnalyzer : MonoBehaviour
             
             if (mf != null && mf.sharedMesh != null)
             {
-                int verti = mf.sharedMesh.vertices.Length;
-                if (verti > 50000)
+                int vertexCount = mf.sharedMesh.vertices.Length;
+                if (vertexCount > 50000)
                 {
-                    Debug.LogWarning($"High poly mesh: {obj.name} ({verti} vertices)");
+                    Debug.LogWarning($"High poly mesh: {obj.name} ({vertexCount} vertices)");
                     highPolyMeshes++;
                 }
             }

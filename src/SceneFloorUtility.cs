@@ -109,7 +109,7 @@ public static class SceneFloorUtility
         foreach (Renderer renderer in renderers)
         {
             if (renderer == null) continue;
-            // HUD and effect renderers are skipped so overlays and moving props do not stretch the
+            // Player and effect renderers are skipped so players and moving props do not stretch the
             // map extent.
             if (renderer.GetComponentInParent<PlayerHUD>() != null) continue;
 
@@ -190,7 +190,8 @@ public static class SceneFloorUtility
     {
         float clampedMargin = Mathf.Max(0f, margin);
         // If twice the margin exceeds the bounds width, min passes max and Mathf.Clamp returns the
-        // lower limit plus margin rather than a centered value.
+        // lower limit plus margin for points below it and the upper limit less margin otherwise,
+        // never a centered value.
         float x = Mathf.Clamp(point.x, bounds.min.x + clampedMargin, bounds.max.x - clampedMargin);
         float z = Mathf.Clamp(point.z, bounds.min.z + clampedMargin, bounds.max.z - clampedMargin);
         return new Vector3(x, point.y, z);

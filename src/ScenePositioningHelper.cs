@@ -44,19 +44,19 @@ public class ScenePositioningHelper : MonoBehaviour
         // Ground is the first terrain's height, or 0 when there is none; terrain shape is ignored.
         float groundY = terrain != null ? terrain.GetPosition().y : 0;
         
-        int fixed_ = 0;
+        int fixedCount = 0;
         
         foreach (var obj in FindObjectsByType<GameObject>(FindObjectsSortMode.None))
         {
             if (obj.GetComponent<Terrain>() != null) continue;
             
-            // Players should be at least 1 meter above ground
+            // Players are placed 1 meter above ground
             if (obj.GetComponent<PlayerController>() != null)
             {
                 Vector3 pos = obj.transform.position;
                 pos.y = groundY + 1f;
                 obj.transform.position = pos;
-                fixed_++;
+                fixedCount++;
             }
             // Spawn points should be at 0.5 meters
             else if (obj.name.Contains("Spawn"))
@@ -64,18 +64,16 @@ public class ScenePositioningHelper : MonoBehaviour
                 Vector3 pos = obj.transform.position;
                 pos.y = groundY + 0.5f;
                 obj.transform.position = pos;
-                fixed_++;
+                fixedCount++;
             }
         }
         
-        Debug.Log($"Fixed {fixed_} object Y positions");
+        Debug.Log($"Fixed {fixedCount} object Y positions");
     }
     
     [ContextMenu("Sort All Objects by Layer")]
     public void SortByLayer()
     {
-        Transform parent = transform;
-
         var layerGroups = new System.Collections.Generic.Dictionary<int, Transform>();
         
         foreach (var obj in FindObjectsByType<GameObject>(FindObjectsSortMode.None))
@@ -89,7 +87,7 @@ public class ScenePositioningHelper : MonoBehaviour
                 {
                     // Groups are created under this object, which itself stays where it is.
                     GameObject groupObj = new GameObject($"Layer_{LayerMask.LayerToName(layer)}");
-                    groupObj.transform.SetParent(parent);
+                    groupObj.transform.SetParent(transform);
                     layerGroups[layer] = groupObj.transform;
                 }
                 

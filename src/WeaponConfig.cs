@@ -54,8 +54,8 @@ public class WeaponConfig
     /// </summary>
     public static WeaponConfig CreateBalancedAR()
     {
-        // Most fields repeat the defaults, so this preset differs from CreateDefault only if those
-        // defaults change.
+        // All six fields set here repeat the defaults, so this preset differs from CreateDefault only
+        // if those defaults change.
         var config = new WeaponConfig();
         config.fireRate = 8f;
         config.damagePerShot = 25;
