@@ -20,12 +20,11 @@ public partial class PlayerWeapon : NetworkBehaviour
             return;
         }
 
-        // The RPG has no slide or airborne pose, and sprint is checked before aim, so sprinting
-        // while aiming keeps the sprint pose.
+        // The RPG has no slide or airborne pose, and sprint is checked before aim.
         if (selectedWeapon == WeaponSlot.Rpg)
         {
             // Sprint poses are used only when ShouldUseLegacySprintPose() agrees, so with it off
-            // sprinting falls through to aim, airborne or hip.
+            // sprinting falls through to aim or hip.
             if (ShouldUseLegacySprintPose() && controller != null && controller.IsSprinting() && !isReloading)
             {
                 position = new Vector3(0.20f, -0.23f, 0.41f);
@@ -476,7 +475,7 @@ public partial class PlayerWeapon : NetworkBehaviour
         bool isLauncher = profile.visualKind == WeaponVisualKind.Launcher;
         float length = isLauncher ? 0.34f : profile.visualKind == WeaponVisualKind.Sniper ? 0.28f : isSuppressed ? 0.12f : 0.18f;
         // Example: a 0.18 s rifle shot gives CeilToInt(7938) = 7938 samples at 44.1 kHz.
-        int sampleCount = Mathf.CeilToInt(44100f * length);
+        int sampleCount = Mathf.CeilToInt(WeaponAudioSampleRate * length);
         float[] samples = new float[sampleCount];
         // The seed depends on the slot index, so each slot's noise differs but stays identical
         // from run to run.
@@ -488,9 +487,7 @@ public partial class PlayerWeapon : NetworkBehaviour
 
         for (int i = 0; i < sampleCount; i++)
         {
-            // Sample times assume 44100 Hz. If WeaponAudioSampleRate differs, the clip plays at a
-            // different speed and pitch than computed here.
-            float time = i / 44100f;
+            float time = i / (float)WeaponAudioSampleRate;
             float noiseEnvelope = Mathf.Exp(-time * noiseDecay);
             float clickEnvelope = Mathf.Exp(-time * 210f) * volume;
             float noise = NextNoise(ref noiseState) * noiseEnvelope * noiseLevel;
@@ -524,7 +521,7 @@ public partial class PlayerWeapon : NetworkBehaviour
         }
 
         float length = 0.62f;
-        int sampleCount = Mathf.CeilToInt(44100f * length);
+        int sampleCount = Mathf.CeilToInt(WeaponAudioSampleRate * length);
         float[] samples = new float[sampleCount];
         // Continues a shared noise stream and writes it back afterward, unlike the fixed seeds
         // used by the shot and dry-fire clips.
@@ -532,7 +529,7 @@ public partial class PlayerWeapon : NetworkBehaviour
 
         for (int i = 0; i < sampleCount; i++)
         {
-            float time = i / 44100f;
+            float time = i / (float)WeaponAudioSampleRate;
             // Gaussian pulses centred at 0.06, 0.34 and 0.52 s shape three metallic clicks on a
             // 760 Hz tone.
             float magOut = Mathf.Exp(-Mathf.Pow((time - 0.06f) * 95f, 2f));
@@ -557,14 +554,14 @@ public partial class PlayerWeapon : NetworkBehaviour
         }
 
         float length = 0.1f;
-        int sampleCount = Mathf.CeilToInt(44100f * length);
+        int sampleCount = Mathf.CeilToInt(WeaponAudioSampleRate * length);
         float[] samples = new float[sampleCount];
         // A fixed seed, so the dry-fire click is the same on every build and run.
         uint noiseState = 0xC001D00D;
 
         for (int i = 0; i < sampleCount; i++)
         {
-            float time = i / 44100f;
+            float time = i / (float)WeaponAudioSampleRate;
             float tick = Mathf.Exp(-Mathf.Pow((time - 0.018f) * 120f, 2f));
             float thump = Mathf.Sin(time * Mathf.PI * 2f * 1080f) * Mathf.Exp(-time * 58f);
             samples[i] = Mathf.Clamp(tick * 0.42f + thump * 0.15f + NextNoise(ref noiseState) * tick * 0.08f, -1f, 1f);
@@ -613,7 +610,8 @@ public partial class PlayerWeapon : NetworkBehaviour
 
     /// <summary>
     /// Muzzle lookup in order: explicit muzzle point, then a per-kind offset on the viewmodel, then
-    /// the shoot origin. It returns false only when all of them are unusable.
+    /// the shoot origin. It returns false when the explicit muzzle point has no usable forward, or
+    /// when none of them is usable.
     /// </summary>
     private bool TryGetVisualMuzzlePose(out Vector3 position, out Vector3 forward)
     {
@@ -630,8 +628,7 @@ public partial class PlayerWeapon : NetworkBehaviour
 
         if (viewmodelRoot != null && viewmodelRoot.gameObject.activeInHierarchy)
         {
-            Vector3 localFallback = GetVisualMuzzleLocalFallback();
-            position = viewmodelRoot.TransformPoint(localFallback);
+            position = viewmodelRoot.TransformPoint(GetVisualMuzzleLocalFallback());
             // A zero-length forward from a scaled-away viewmodel skips to the shoot origin
             // instead.
             forward = viewmodelRoot.TransformDirection(Vector3.forward).normalized;
@@ -717,8 +714,8 @@ public partial class PlayerWeapon : NetworkBehaviour
         ParticleSystem.EmissionModule emission = flame.emission;
         emission.enabled = true;
         emission.rateOverTime = 0f;
-        // The burst is clamped to 3..10 so it never exceeds maxParticles of 12 and never fits
-        // within a short cast.
+        // The burst is clamped to 3..10 so it never exceeds maxParticles of 12 and always emits at
+        // least 3.
         emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)Mathf.Clamp(muzzleSparkCount, 3, 10)) });
 
         ParticleSystem.ShapeModule shape = flame.shape;

@@ -262,11 +262,11 @@ public partial class PlayerWeapon : NetworkBehaviour
     public int helicopterSplashMinDamage = 14;
     public float helicopterRotorSpeed = 1660f;
 
-    private readonly int[] ammoInMagByWeapon = new int[7];
-    private readonly int[] reserveAmmoByWeapon = new int[7];
-    private readonly float[] reserveRegenProgressByWeapon = new float[7];
-    private readonly float[] reserveRegenBlockedUntilByWeapon = new float[7];
-    private AudioClip[] proceduralShotClips = new AudioClip[7];
+    private readonly int[] ammoInMagByWeapon = new int[CombatWeaponCount];
+    private readonly int[] reserveAmmoByWeapon = new int[CombatWeaponCount];
+    private readonly float[] reserveRegenProgressByWeapon = new float[CombatWeaponCount];
+    private readonly float[] reserveRegenBlockedUntilByWeapon = new float[CombatWeaponCount];
+    private AudioClip[] proceduralShotClips = new AudioClip[CombatWeaponCount];
     private readonly Queue<GameObject> bulletImpactMarks = new Queue<GameObject>();
     private uint proceduralAudioNoiseState = 0xA53C4D2Bu;
 
@@ -478,8 +478,8 @@ public partial class PlayerWeapon : NetworkBehaviour
             Collider body = unit.GetComponent<Collider>();
             float distance = Vector3.Distance(body != null ? body.bounds.ClosestPoint(point) : unit.transform.position, point);
             if (distance > radius) continue;
-            int damage = Mathf.RoundToInt(Mathf.Lerp(helicopterDirectDamage, helicopterSplashMinDamage, distance / radius));
-            unit.TakeDamage(damage, shooterHud.netId, point, false, "ВЕРТОЛЕТ");
+            int splashDamage = Mathf.RoundToInt(Mathf.Lerp(helicopterDirectDamage, helicopterSplashMinDamage, distance / radius));
+            unit.TakeDamage(splashDamage, shooterHud.netId, point, false, "ВЕРТОЛЕТ");
         }
     }
 
@@ -561,7 +561,7 @@ public partial class PlayerWeapon : NetworkBehaviour
 
     // Decay 0 gives a looping rotor chop of 18 blade passes a second; otherwise a blast that
     // dies away at that rate. Both are noise over a 48 Hz rumble.
-    AudioClip CreateHelicopterNoiseClip(string name, float length, float decay, uint noiseState)
+    AudioClip CreateHelicopterNoiseClip(string clipName, float length, float decay, uint noiseState)
     {
         float[] samples = new float[Mathf.CeilToInt(WeaponAudioSampleRate * length)];
         for (int i = 0; i < samples.Length; i++)
@@ -570,7 +570,7 @@ public partial class PlayerWeapon : NetworkBehaviour
             float envelope = decay > 0f ? Mathf.Exp(-time * decay) : Mathf.Pow(Mathf.Abs(Mathf.Sin(time * Mathf.PI * 18f)), 6f);
             samples[i] = Mathf.Clamp((NextNoise(ref noiseState) * 0.6f + Mathf.Sin(time * Mathf.PI * 96f) * 0.45f) * envelope, -1f, 1f);
         }
-        AudioClip clip = AudioClip.Create(name, samples.Length, 1, WeaponAudioSampleRate, false);
+        AudioClip clip = AudioClip.Create(clipName, samples.Length, 1, WeaponAudioSampleRate, false);
         clip.SetData(samples, 0);
         return clip;
     }

@@ -495,7 +495,7 @@ public partial class PlayerWeapon : NetworkBehaviour
         instance.transform.localScale = localScale;
         RemoveViewmodelPhysics(instance);
         // Materials are applied before the reload pivot is inserted and before framing. Framing
-        // runs last, after the pivot is in place, so the bounds it measures reflect the final
+        // runs after the pivot is in place, so the bounds it measures reflect the final
         // hierarchy; configureInstance runs after all of these.
         if (forcePolyOneMaterial)
         {
@@ -739,8 +739,7 @@ public partial class PlayerWeapon : NetworkBehaviour
     /// <summary>
     /// Inserts a new pivot between the reload part and its parent, placed at the part's renderer
     /// bounds centre and using the part's rotation, so reload animation can rotate the part about
-    /// its visual middle. Parts already named with "_Mesh" are skipped, which keeps a second call
-    /// from wrapping the same part twice.
+    /// its visual middle. Parts whose name already ends with "_Mesh" are skipped.
     /// </summary>
     private void WrapReloadPartPivot(Transform instanceRoot, string partNeedle, string pivotName)
     {
@@ -756,13 +755,11 @@ public partial class PlayerWeapon : NetworkBehaviour
             return;
         }
 
-        Transform parent = part.parent;
         Vector3 pivotWorldPosition = partRenderer.bounds.center;
         Quaternion pivotWorldRotation = part.rotation;
 
-        GameObject pivotObject = new GameObject(pivotName);
-        Transform pivot = pivotObject.transform;
-        pivot.SetParent(parent, false);
+        Transform pivot = new GameObject(pivotName).transform;
+        pivot.SetParent(part.parent, false);
         pivot.SetPositionAndRotation(pivotWorldPosition, pivotWorldRotation);
         pivot.localScale = Vector3.one;
 

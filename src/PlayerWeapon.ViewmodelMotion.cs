@@ -406,28 +406,29 @@ public partial class PlayerWeapon : NetworkBehaviour
     {
         if (activeLeftHand != null)
         {
-            Vector3 takePos;
+            Vector3 handOffset;
             if (t < 0.44f)
             {
                 float reach = Smooth01(t, 0.08f, 0.32f);
-                takePos = Vector3.Lerp(new Vector3(-0.010f, 0.012f, 0.015f), GetReloadMagazineDropOffset() * 0.66f + new Vector3(-0.010f, 0.040f, 0.028f), reach);
+                handOffset = Vector3.Lerp(new Vector3(-0.010f, 0.012f, 0.015f), GetReloadMagazineDropOffset() * 0.66f + new Vector3(-0.010f, 0.040f, 0.028f), reach);
             }
             else if (t < 0.56f)
             {
-                takePos = GetReloadMagazineInsertOffset() * 0.72f + new Vector3(-0.030f, -0.025f, 0.020f);
+                handOffset = GetReloadMagazineInsertOffset() * 0.72f + new Vector3(-0.030f, -0.025f, 0.020f);
             }
             else
             {
                 float settle = Smooth01(t, 0.56f, 0.82f);
-                // The settle lerps to zero, so the hand ends exactly on its base pose by t 0.82.
-                takePos = Vector3.Lerp(GetReloadMagazineInsertOffset() * 0.72f + new Vector3(-0.020f, 0.015f, 0.030f), Vector3.zero, settle);
+                // The settle lerps the offset to zero by t 0.82; the grip dip still lowers the hand
+                // until t 0.88.
+                handOffset = Vector3.Lerp(GetReloadMagazineInsertOffset() * 0.72f + new Vector3(-0.020f, 0.015f, 0.030f), Vector3.zero, settle);
             }
 
             // The dip is positive while the hand reaches out and negative while it settles, so the
             // rotation tilts one way and then back.
             float dip = SmoothPulse(t, 0.12f, 0.34f) - SmoothPulse(t, 0.56f, 0.82f);
             float grip = SmoothPulse(t, 0.72f, 0.88f);
-            activeLeftHand.localPosition = activeLeftHandBasePosition + takePos + Vector3.down * (grip * 0.010f);
+            activeLeftHand.localPosition = activeLeftHandBasePosition + handOffset + Vector3.down * (grip * 0.010f);
             activeLeftHand.localRotation = activeLeftHandBaseRotation * Quaternion.Euler(10f * dip - 4f * grip, -8f * dip, 12f * dip);
         }
 
@@ -454,8 +455,7 @@ public partial class PlayerWeapon : NetworkBehaviour
     {
         if (activeBolt == null) return;
         float rack = SmoothPulse(t, 0.76f, 0.94f);
-        Vector3 rackOffset = GetBoltRackOffset() * rack;
-        activeBolt.localPosition = activeBoltBasePosition + rackOffset;
+        activeBolt.localPosition = activeBoltBasePosition + GetBoltRackOffset() * rack;
         activeBolt.localRotation = activeBoltBaseRotation * Quaternion.Euler(0f, 0f, -7f * rack);
     }
 
@@ -477,8 +477,8 @@ public partial class PlayerWeapon : NetworkBehaviour
         // Aiming and long guns both raise the pull-back, and the scales multiply. An Ak47 while
         // aiming gets 1.35 × 1.25, about 1.69.
         float aimScale = controller != null && controller.IsAiming() ? 1.35f : 1f;
-        float horizontalWeaponScale = selectedWeapon == WeaponSlot.Ak47 || selectedWeapon == WeaponSlot.Sv98 || selectedWeapon == WeaponSlot.BarrettM82A1 ? 1.25f : 1.00f;
-        float scale = aimScale * horizontalWeaponScale;
+        float longGunScale = selectedWeapon == WeaponSlot.Ak47 || selectedWeapon == WeaponSlot.Sv98 || selectedWeapon == WeaponSlot.BarrettM82A1 ? 1.25f : 1.00f;
+        float scale = aimScale * longGunScale;
         targetPosition += new Vector3(0f, -viewmodelWallLower * scale * obstruction, -viewmodelWallRetract * scale * obstruction);
         targetEuler += new Vector3(viewmodelWallPitch * scale * obstruction, 0f, -10f * scale * obstruction);
     }
@@ -538,12 +538,12 @@ public partial class PlayerWeapon : NetworkBehaviour
         // Using the absolute value of a cosine at double frequency gives four vertical bumps per
         // horizontal sway cycle.
         float verticalWave = Mathf.Cos(bobTime * 2f);
-        float idlePosX = sprinting ? bobAmount * 0.45f : bobAmount;
-        float idleEulerY = sprinting ? bobAmount * 7f : bobAmount * 18f;
-        float idleEulerZ = sprinting ? bobAmount * 46f : bobAmount * 38f;
+        float bobPosX = sprinting ? bobAmount * 0.45f : bobAmount;
+        float bobEulerY = sprinting ? bobAmount * 7f : bobAmount * 18f;
+        float bobEulerZ = sprinting ? bobAmount * 46f : bobAmount * 38f;
 
-        targetPosition += new Vector3(horizontalWave * idlePosX, Mathf.Abs(verticalWave) * bobAmount, 0f);
-        targetEuler += new Vector3(verticalWave * bobAmount * 30f, horizontalWave * idleEulerY, -horizontalWave * idleEulerZ);
+        targetPosition += new Vector3(horizontalWave * bobPosX, Mathf.Abs(verticalWave) * bobAmount, 0f);
+        targetEuler += new Vector3(verticalWave * bobAmount * 30f, horizontalWave * bobEulerY, -horizontalWave * bobEulerZ);
 
         // Mouse sway is turned off while mobile controls are active. Raw input is clamped to ±2 so
         // that fast flicks cannot throw the weapon far.
@@ -555,10 +555,10 @@ public partial class PlayerWeapon : NetworkBehaviour
         float swayT = 1f - Mathf.Exp(-swayReturnSpeed * dt);
         lookSway = Vector2.Lerp(lookSway, targetSway, swayT);
 
-        float posScale = aiming ? 0.35f : 1f;
-        targetPosition += new Vector3(lookSway.x * swayPositionAmount * posScale, lookSway.y * swayPositionAmount * posScale, 0f);
-        targetEuler += new Vector3(-lookSway.y * swayRotationAmount * posScale,
-                                   lookSway.x * swayRotationAmount * posScale,
-                                   lookSway.x * swayRotationAmount * 0.45f * posScale);
+        float aimSwayScale = aiming ? 0.35f : 1f;
+        targetPosition += new Vector3(lookSway.x * swayPositionAmount * aimSwayScale, lookSway.y * swayPositionAmount * aimSwayScale, 0f);
+        targetEuler += new Vector3(-lookSway.y * swayRotationAmount * aimSwayScale,
+                                   lookSway.x * swayRotationAmount * aimSwayScale,
+                                   lookSway.x * swayRotationAmount * 0.45f * aimSwayScale);
     }
 }

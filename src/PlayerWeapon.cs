@@ -570,8 +570,7 @@ public partial class PlayerWeapon : NetworkBehaviour
         }
         if (shootOrigin == null)
         {
-            GameObject origin = new GameObject("ShootOrigin");
-            shootOrigin = origin.transform;
+            shootOrigin = new GameObject("ShootOrigin").transform;
         }
 
         if (pivot != null && shootOrigin.parent != pivot)
@@ -668,8 +667,7 @@ public partial class PlayerWeapon : NetworkBehaviour
             return;
         }
 
-        GameObject container = new GameObject("Procedural_Viewmodels");
-        proceduralViewmodelContainer = container.transform;
+        proceduralViewmodelContainer = new GameObject("Procedural_Viewmodels").transform;
         proceduralViewmodelContainer.SetParent(pivot, false);
         proceduralViewmodelContainer.localPosition = Vector3.zero;
         proceduralViewmodelContainer.localRotation = Quaternion.identity;
@@ -753,8 +751,7 @@ public partial class PlayerWeapon : NetworkBehaviour
             return existing;
         }
 
-        GameObject go = new GameObject("Muzzle_Point");
-        Transform point = go.transform;
+        Transform point = new GameObject("Muzzle_Point").transform;
         point.SetParent(root, false);
         point.localPosition = actualLocalPosition;
         point.localRotation = Quaternion.Euler(localEuler);
