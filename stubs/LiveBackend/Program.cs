@@ -16,7 +16,7 @@ public class LiveBackendServer
     public const int DefaultPort = 5087;
     public const string AsValWeaponId = "as_val";
 
-    private static readonly JsonSerializerOptions Json = new JsonSerializerOptions
+    private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {
         IncludeFields = true,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
@@ -200,12 +200,12 @@ public class LiveBackendServer
 
     private static T Read<T>(string body) where T : new()
     {
-        return string.IsNullOrWhiteSpace(body) ? new T() : JsonSerializer.Deserialize<T>(body, Json) ?? new T();
+        return string.IsNullOrWhiteSpace(body) ? new T() : JsonSerializer.Deserialize<T>(body, JsonOptions) ?? new T();
     }
 
     private static void Reply(HttpListenerContext context, int code, object value)
     {
-        byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, value.GetType(), Json));
+        byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, value.GetType(), JsonOptions));
         context.Response.StatusCode = code;
         context.Response.ContentType = "application/json; charset=utf-8";
         context.Response.ContentLength64 = bytes.Length;

@@ -33,7 +33,7 @@ namespace UnityEngine
         internal static List<string> labels = new List<string>(), buttons = new List<string>(), fields = new List<string>(), dropped = new List<string>();
         static int textIndex, sliderIndex;
 
-        internal static void BeginPass(int pass)
+        internal static void BeginPass()
         {
             labels = new List<string>(); buttons = new List<string>(); fields = new List<string>();
             textIndex = sliderIndex = 0;
@@ -49,7 +49,7 @@ namespace UnityEngine
         internal static void Clear()
         {
             clicks.Clear(); texts.Clear(); sliders.Clear();
-            BeginPass(0);
+            BeginPass();
             defaultSkin = null;
         }
 

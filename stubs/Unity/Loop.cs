@@ -329,7 +329,7 @@ namespace UnityEngine
             List<Behaviour> gui = Behaviours().Where(b => b.enabledState && !b.destroyed && FindMethod(b.GetType(), "OnGUI") != null).ToList();
             for (int pass = 0; pass < 2; pass++)
             {
-                GUI.BeginPass(pass);
+                GUI.BeginPass();
                 foreach (Behaviour b in gui) if (b.enabledState && !b.destroyed) Call(b, "OnGUI");
             }
             GUI.EndFrame();
